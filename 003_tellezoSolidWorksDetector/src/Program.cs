@@ -109,6 +109,10 @@ namespace _tellezo.SolidWorksDetector
                 {
                     // The SolidWorks release is installed but not currently running.
                 }
+                catch (NotImplementedException)
+                {
+                    // Mono has no COM, so no instance can be running.
+                }
             }
 
             return null;
