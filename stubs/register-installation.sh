@@ -4,7 +4,8 @@
 # SLDWORKS.exe, the HKLM key SOFTWARE\SOLIDWORKS\SOLIDWORKS <release>\Setup naming that folder,
 # and the HKCR ProgId SldWorks.Application.<year - 1992> whose CLSID's LocalServer32 names the exe.
 # Mono keeps its registry as folders (lower-cased key names) with a values.xml each, under
-# $MONO_REGISTRY_PATH or /etc/mono/registry. The folders go under $SOLIDWORKS_STANDIN_DIR.
+# $MONO_REGISTRY_PATH or /etc/mono/registry. The folders go under $SOLIDWORKS_STANDIN_DIR
+# (default ~/.local/share/solidworks-standin); remove also drops the emptied parent folders.
 # Usage: register-installation.sh add|remove <release>...   (e.g. add 2023 2024)
 set -eu
 store=${MONO_REGISTRY_PATH:-/etc/mono/registry}
@@ -38,4 +39,4 @@ for release in "$@"; do
     rm -f "$folder/SLDWORKS.exe" && rmdir "$folder" 2>/dev/null || true
   fi
 done
-[ "$verb" = remove ] && rmdir "$store/LocalMachine/software/solidworks" 2>/dev/null || true
+[ "$verb" = remove ] && rmdir "$store/LocalMachine/software/solidworks" "$store/ClassesRoot/clsid" "$base" 2>/dev/null || true
