@@ -20,6 +20,8 @@ namespace CymeNia.SolidWorks.Tool {
       return values.TryGetValue(name, out value) && value != null ? Convert.ToString(value) : defaultValue;
     }
 
+    public string String(string name) { return String(name, null); }
+
     public string RequiredString(string name) {
       var value = String(name, null);
       // Blank or whitespace-only text counts as missing.
@@ -31,6 +33,8 @@ namespace CymeNia.SolidWorks.Tool {
       object value;
       return values.TryGetValue(name, out value) && value != null ? Convert.ToBoolean(value) : defaultValue;
     }
+
+    public bool Boolean(string name) { return Boolean(name, false); }
 
     public double Double(string name, double defaultValue) {
       object value;

@@ -187,7 +187,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             PartGeometry.SelectPlane(model, plane);
             model.SketchManager.InsertSketch(true);
-            var slot = model.SketchManager.CreateSketchSlot((int)swSketchSlotCreationType_e.swSketchSlotCreationType_line, (int)swSketchSlotLengthType_e.swSketchSlotLengthType_CenterCenter, PartGeometry.Mm(widthMm), PartGeometry.Mm(startX), PartGeometry.Mm(startY), 0, PartGeometry.Mm(endX), PartGeometry.Mm(endY), 0, 0, 0, 0, 1, false);
+            var slot = model.SketchManager.CreateSketchSlot((int)swSketchSlotCreationTypes_e.swSketchSlotCreationTypes_line, (int)swSketchSlotLengthType_e.swSketchSlotLengthType_CenterCenter, PartGeometry.Mm(widthMm), PartGeometry.Mm(startX), PartGeometry.Mm(startY), 0, PartGeometry.Mm(endX), PartGeometry.Mm(endY), 0, 0, 0, 0, 1, false);
             var sketch = model.SketchManager.ActiveSketch;
             object[] segments = sketch == null ? null : sketch.GetSketchSegments() as object[];
             var segment = segments == null ? null : segments.FirstOrDefault() as SketchSegment;
