@@ -251,7 +251,7 @@ namespace CymeNia.SolidWorks.Tool
         /// Maps export_format to a file extension when output_path lacks one. An empty or unknown
         /// format throws, so a path with no extension needs a known format.
         /// </summary>
-        private static string ExtensionFor(string format)
+        internal static string ExtensionFor(string format)
         {
             switch (format)
             {
