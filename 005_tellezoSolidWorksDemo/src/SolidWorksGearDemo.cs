@@ -31,7 +31,11 @@ namespace _tellezo.SolidWorksDemo
             string progId = string.IsNullOrWhiteSpace(applicationProgId)
                 ? "SldWorks.Application"
                 : applicationProgId;
-            Type solidWorksType = Type.GetTypeFromProgID(progId);
+            Type solidWorksType;
+            // Mono has no COM registrations to look up: the stand-in's application class of
+            // stubs/ stands for the registered one.
+            try { solidWorksType = Type.GetTypeFromProgID(progId); }
+            catch (NotImplementedException) { solidWorksType = typeof(SldWorks); }
             if (solidWorksType == null)
             {
                 ProgressWriter.Status(false, false, string.Empty,
@@ -52,7 +56,8 @@ namespace _tellezo.SolidWorksDemo
                 ProgressWriter.Status(true, application != null, revision,
                     application == null ? "已检测到 SolidWorks，创建齿轮时会自动启动。" : "SolidWorks 已连接，可以创建齿轮。");
             }
-            catch (COMException)
+            // Mono has no COM, so no instance can be running there either.
+            catch (Exception error) when (error is COMException || error is NotImplementedException)
             {
                 ProgressWriter.Status(true, false, string.Empty, "已检测到 SolidWorks，创建齿轮时会自动启动。");
             }
@@ -200,6 +205,12 @@ namespace _tellezo.SolidWorksDemo
 
                 ProgressWriter.Progress("starting_solidworks", "正在启动 SolidWorks", 8);
                 application = Activator.CreateInstance(solidWorksType) as SldWorks;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no COM, so no instance can be found or started: the in-process
+                // stand-in of stubs/ takes the place of a running one.
+                application = new SldWorks();
             }
 
             if (application == null)

@@ -58,6 +58,9 @@ namespace SolidWorksDrawingExport
                 // That case falls through to creating one.
                 try { app = (SldWorks)Marshal.GetActiveObject(effective); }
                 catch (COMException) { }
+                // Mono has no COM, so no instance can be found or started: the in-process
+                // stand-in of stubs/ takes the place of a running one.
+                catch (NotImplementedException) { app = new SldWorks(); }
                 if (app == null)
                 {
                     var type = Type.GetTypeFromProgID(effective);

@@ -102,6 +102,12 @@ namespace CymeNia.SolidWorks.Tool
             {
                 application = null;
             }
+            catch (NotImplementedException)
+            {
+                // Mono has no COM, so no instance can be found or started: the in-process
+                // stand-in of stubs/ takes the place of a running one.
+                application = new SldWorks();
+            }
 
             if (application == null)
             {
