@@ -21,10 +21,10 @@ static class Program
         {
             object feature = SwPart.CreateBasicPart(
                 session, "box",
-                lengthMm: 50, widthMm: 50, heightMm: 25,
+                widthMm: 50, heightMm: 25,
                 depthMm: 50,
-                outputFolder: null, saveAsPath: savePath,
-                templatePath: null, strict: true);
+                outputPath: savePath,
+                templatePath: null);
             // Exit code 1 means the part was not created or no file reached the save path; a
             // missing feature and a missing file give the same code.
             if (feature == null || !File.Exists(savePath)) return 1;
