@@ -1,11 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Web.Script.Serialization;
 using Xunit;
 
 // Every test starts processes and writes a registry folder and install folders.
@@ -104,39 +101,19 @@ namespace SolidWorks.Tests
 
         private void Register(params string[] releases)
         {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "stubs", "register-installation.sh")))
-            {
-                directory = directory.Parent;
-            }
-            var result = Run("bash", "\"" + Path.Combine(directory.FullName, "stubs", "register-installation.sh") + "\" add " + string.Join(" ", releases));
-            Assert.Equal(0, result.ExitCode);
+            var script = Path.Combine(Programs.Repository, "stubs", "register-installation.sh");
+            Assert.Equal(0, Programs.Run("bash", "\"" + script + "\" add " + string.Join(" ", releases), Environment()).ExitCode);
         }
 
         private (int ExitCode, Dictionary<string, object> Line) Check(params string[] arguments)
         {
-            // The project reference copies the detector next to this test assembly.
-            var detector = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tellezo.SolidWorks.Detector.exe");
-            var result = Run("mono", "\"" + detector + "\" " + string.Join(" ", arguments));
-            return (result.ExitCode, new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(result.Output));
+            var result = Programs.Mono("tellezo.SolidWorks.Detector.exe", string.Join(" ", arguments), Environment());
+            return (result.ExitCode, Programs.JsonLines(result.Output).Single());
         }
 
-        private (int ExitCode, string Output) Run(string fileName, string arguments)
+        private Dictionary<string, string> Environment()
         {
-            var startInfo = new ProcessStartInfo(fileName, arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                StandardOutputEncoding = new UTF8Encoding(false)
-            };
-            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Store;
-            startInfo.EnvironmentVariables["SOLIDWORKS_STANDIN_DIR"] = Installs;
-            using (var process = Process.Start(startInfo))
-            {
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return (process.ExitCode, output);
-            }
+            return new Dictionary<string, string> { { "MONO_REGISTRY_PATH", Store }, { "SOLIDWORKS_STANDIN_DIR", Installs } };
         }
     }
 }
