@@ -274,6 +274,14 @@ namespace SolidWorks.Interop.sldworks
             Polygon = pieces.SelectMany((piece, i) => piece.Samples().Skip(i == 0 ? 0 : 1)).ToList();
             double signed = 0;
             for (int i = 0; i < Polygon.Count; i++) { var a = Polygon[i]; var b = Polygon[(i + 1) % Polygon.Count]; signed += a[0] * b[1] - b[0] * a[1]; }
+            // Each chord of an arc's samples leaves out a circular segment: added back, the area is exact.
+            foreach (var piece in pieces.Where(piece => piece.Segment.Kind == "arc" || piece.Segment.Kind == "circle"))
+            {
+                var data = piece.Segment.Data;
+                int chords = piece.Segment.Samples().Count - 1;
+                double angle = (piece.Segment.Kind == "circle" ? 2 * Math.PI : data[4]) / chords;
+                signed += (piece.Reversed ? -1 : 1) * chords * data[2] * data[2] * (angle - Math.Sin(angle));
+            }
             Area = Math.Abs(signed / 2);
             Clockwise = signed < 0;
         }
