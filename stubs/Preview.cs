@@ -11,7 +11,7 @@ namespace SolidWorks.Interop.sldworks
     internal static class Preview
     {
         /// <summary>Screen x and y of a model point for a standard view: front, top, right or isometric.</summary>
-        private static double[] Project(double[] p, int view)
+        internal static double[] Project(double[] p, int view)
         {
             if (view == 1) return new[] { p[0], p[1] };
             if (view == 5) return new[] { p[0], -p[2] };
