@@ -343,13 +343,14 @@ namespace SolidWorks.Interop.sldworks
     {
         internal readonly Feature Owner;
         internal readonly SketchSegment Segment;
-        internal readonly string Name;
+        private readonly int number;
         internal DisplayDimension(Feature owner, SketchSegment segment)
         {
             Owner = owner;
             Segment = segment;
-            Name = "D" + (owner.DisplayDimensions.Count + 1) + "@" + owner.Name;
+            number = owner.DisplayDimensions.Count + 1;
         }
+        internal string Name { get { return "D" + number + "@" + Owner.Name; } }
         public object GetNameForSelection() { return Name; }
     }
 
