@@ -17,10 +17,10 @@ namespace SolidWorks.Interop.sldworks
         public bool AutoSolve { get; set; }
         public bool DisplayWhenAdded { get; set; }
 
-        /// <summary>Opens a sketch on the selected plane or planar face, or closes the active one.</summary>
+        /// <summary>Opens a sketch on the selected plane or planar face, or closes the active one and leaves it selected for the feature that follows.</summary>
         public void InsertSketch(bool updateEditRebuild)
         {
-            if (ActiveSketch != null) { ActiveSketch = null; doc.ClearSelection2(true); return; }
+            if (ActiveSketch != null) { doc.Select(ActiveSketch.Feature, false, 0); ActiveSketch = null; return; }
             var feature = doc.Selected<Feature>().FirstOrDefault(item => item.Specific is RefPlane);
             var face = doc.Selected<Face2>().FirstOrDefault(item => item.Surface.IsPlane());
             var frame = feature != null ? ((RefPlane)feature.Specific).Frame : face != null ? face.Surface.Frame : null;
