@@ -43,7 +43,8 @@ namespace SolidWorks.Interop.sldworks
         {
             double start = startCondition == 3 ? (flipStartOffset ? -startOffset : startOffset) : 0;
             if (endCondition == 6) return new[] { start - depth / 2, start + depth / 2 };
-            if (endCondition == 1) depth = 1e6;
+            // Through-all takes the body's whole extent, on both sides of the sketch plane.
+            if (endCondition == 1) return new[] { -1e6, 1e6 };
             return dir ? new[] { start, start + depth } : new[] { start - depth, start };
         }
 
