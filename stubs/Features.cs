@@ -38,27 +38,26 @@ namespace SolidWorks.Interop.sldworks
             return feature;
         }
 
-        /// <summary>Heights along the sketch normal where the extrusion starts and ends.</summary>
-        private static double[] Span(bool dir, int endCondition, double depth, int startCondition, double startOffset, bool flipStartOffset)
+        /// <summary>Heights along the sketch normal where the extrusion starts and ends; through-all runs on through every body.</summary>
+        private static double[] Span(bool alongNormal, int endCondition, double depth, int startCondition, double startOffset, bool flipStartOffset)
         {
             double start = startCondition == 3 ? (flipStartOffset ? -startOffset : startOffset) : 0;
             if (endCondition == 6) return new[] { start - depth / 2, start + depth / 2 };
-            // Through-all takes the body's whole extent, on both sides of the sketch plane.
-            if (endCondition == 1) return new[] { -1e6, 1e6 };
-            return dir ? new[] { start, start + depth } : new[] { start - depth, start };
+            if (endCondition == 1) depth = 1e6;
+            return alongNormal ? new[] { start, start + depth } : new[] { start - depth, start };
         }
 
         /// <summary>
-        /// Extrudes the selected sketch's closed profiles into bodies; with merge, each new body
-        /// joins the bodies it touches.
+        /// Extrudes the selected sketch's closed profiles into bodies, along the sketch normal
+        /// unless dir reverses it; with merge, each new body joins the bodies it touches.
         /// </summary>
         public Feature FeatureExtrusion3(bool sd, bool flip, bool dir, int t1, int t2, double d1, double d2, bool dchk1, bool dchk2, bool ddir1, bool ddir2, double dang1, double dang2, bool offsetReverse1, bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool merge, bool useFeatScope, bool useAutoSelect, int t0, double startOffset, bool flipStartOffset)
         {
             var part = doc as PartDoc;
             var sketch = SelectedSketch();
             var regions = sketch == null ? null : sketch.Regions();
-            if (part == null || regions.Count == 0 || d1 <= 0) return null;
-            var span = Span(dir, t1, d1, t0, startOffset, flipStartOffset);
+            if (part == null || regions == null || regions.Count == 0 || d1 <= 0) return null;
+            var span = Span(!dir, t1, d1, t0, startOffset, flipStartOffset);
             foreach (var region in regions) AddBody(part, Geometry.Sweep(region, sketch.Frame, span[0], span[1], false, height => true), merge);
             return AddFeature("Extrude", "Extrusion", sketch);
         }
@@ -74,7 +73,8 @@ namespace SolidWorks.Interop.sldworks
         }
 
         /// <summary>
-        /// Cuts the selected sketch's closed profiles out of the bodies they reach: the walls of
+        /// Cuts the selected sketch's closed profiles out of the bodies they reach, against the
+        /// sketch normal (into what lies behind the sketch) unless dir reverses it: the walls of
         /// the cut join each body, its floor where it ends inside, and the openings where it
         /// passes through a planar face become inner loops of that face. Null when it reaches none.
         /// </summary>
@@ -83,7 +83,7 @@ namespace SolidWorks.Interop.sldworks
             var part = doc as PartDoc;
             var sketch = SelectedSketch();
             var regions = sketch == null ? null : sketch.Regions();
-            if (part == null || regions.Count == 0 || (t1 != 1 && d1 <= 0)) return null;
+            if (part == null || regions == null || regions.Count == 0 || (t1 != 1 && d1 <= 0)) return null;
             return CutBodies(part, sketch, regions, Span(dir, t1, d1, t0, startOffset, flipStartOffset)) ? AddFeature("Cut", "Cut", sketch) : null;
         }
 
