@@ -146,7 +146,8 @@ namespace SolidWorks.Interop.sldworks
             return new Dictionary<string, object>
             {
                 { "plane", Frame.Save() },
-                { "segments", Segments.Select(item => new Dictionary<string, object> { { "kind", item.Kind }, { "data", item.Data }, { "construction", item.Construction } }).ToList() }
+                { "segments", Segments.Select(item => new Dictionary<string, object> { { "kind", item.Kind }, { "data", item.Data }, { "construction", item.Construction } }).ToList() },
+                { "dimensions", Feature.DisplayDimensions.Select(item => Segments.IndexOf(item.Segment)).ToList() }
             };
         }
 
@@ -162,6 +163,7 @@ namespace SolidWorks.Interop.sldworks
                 segment.Construction = Convert.ToBoolean(item["construction"]);
                 sketch.Segments.Add(segment);
             }
+            foreach (var index in Record.List(record, "dimensions")) feature.DisplayDimensions.Add(new DisplayDimension(feature, sketch.Segments[Convert.ToInt32(index)]));
             return sketch;
         }
     }
