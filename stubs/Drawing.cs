@@ -561,7 +561,7 @@ namespace SolidWorks.Interop.sldworks
     public partial class DisplayDimension
     {
         internal readonly Annotation Annotation;
-        internal DisplayDimension(DrawingDoc doc, View view, string name, double[] position) { Name = name; Annotation = new Annotation(doc, view, this, position); }
+        internal DisplayDimension(DrawingDoc doc, View view, string name, double[] position) { fixedName = name; Annotation = new Annotation(doc, view, this, position); }
         public object GetAnnotation() { return Annotation; }
     }
 

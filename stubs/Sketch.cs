@@ -346,13 +346,14 @@ namespace SolidWorks.Interop.sldworks
         internal readonly Feature Owner;
         internal readonly SketchSegment Segment;
         private readonly int number;
+        private readonly string fixedName;
         internal DisplayDimension(Feature owner, SketchSegment segment)
         {
             Owner = owner;
             Segment = segment;
             number = owner.DisplayDimensions.Count + 1;
         }
-        internal string Name { get { return "D" + number + "@" + Owner.Name; } }
+        internal string Name { get { return fixedName ?? "D" + number + "@" + Owner.Name; } }
         public object GetNameForSelection() { return Name; }
     }
 
