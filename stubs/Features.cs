@@ -57,7 +57,9 @@ namespace SolidWorks.Interop.sldworks
             var sketch = SelectedSketch();
             var regions = sketch == null ? null : sketch.Regions();
             if (part == null || regions.Count == 0 || d1 <= 0) return null;
-            var span = Span(dir, t1, d1, t0, startOffset, flipStartOffset);
+            // An extrusion runs along the normal when dir is false, a cut when it is true: the
+            // callers sketch the next feature on a plane offset by +thickness from a dir-false base.
+            var span = Span(!dir, t1, d1, t0, startOffset, flipStartOffset);
             foreach (var region in regions) AddBody(part, Geometry.Sweep(region, sketch.Frame, span[0], span[1], false, height => true), merge);
             return AddFeature("Extrude", "Extrusion", sketch);
         }
