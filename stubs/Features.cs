@@ -34,6 +34,7 @@ namespace SolidWorks.Interop.sldworks
         {
             var feature = doc.AddFeature(doc.NextName(prefix), typeName, null);
             if (sketch != null) feature.Absorb(sketch.Feature);
+            Claim(feature);
             doc.ClearSelection2(true);
             return feature;
         }
