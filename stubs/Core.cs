@@ -263,7 +263,7 @@ namespace SolidWorks.Interop.sldworks
         internal override void Load(IDictionary<string, object> record)
         {
             base.Load(record);
-            foreach (var item in Record.List(record, "bodies")) Bodies.Add(Body2.Load((IDictionary<string, object>)item));
+            foreach (var item in Record.List(record, "bodies")) { var body = Body2.Load((IDictionary<string, object>)item); body.Doc = this; Bodies.Add(body); }
         }
     }
 
