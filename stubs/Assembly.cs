@@ -128,12 +128,12 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>The bodies of the unsuppressed components in assembly space.</summary>
         internal IEnumerable<PlacedBody> PlacedBodies()
         {
-            return Components.SelectMany(top => top.Placed(Placement.Identity).Select(item => new PlacedBody(top, item.Leaf, item.Body, item.Transform)));
+            return Components.SelectMany(top => top.Placed(Transforms.Identity).Select(item => new PlacedBody(top, item.Leaf, item.Body, item.Transform)));
         }
 
         internal override IEnumerable<IList<double[]>> Wires()
         {
-            return PlacedBodies().SelectMany(item => item.Body.Edges.Select(edge => (IList<double[]>)edge.Samples().Select(point => Placement.Point(item.Transform, point)).ToList()));
+            return PlacedBodies().SelectMany(item => item.Body.Edges.Select(edge => (IList<double[]>)edge.Samples().Select(point => Transforms.Point(item.Transform, point)).ToList()));
         }
 
         internal override IDictionary<string, object> Save()
@@ -164,7 +164,7 @@ namespace SolidWorks.Interop.sldworks
         internal ModelDoc2 Doc;
         internal string Path;
         /// <summary>The transform: rotation rows (9), translation in metres (3), scale, three zeros.</summary>
-        internal double[] Data = Placement.Identity.ToArray();
+        internal double[] Data = Transforms.Identity.ToArray();
         internal bool Fixed;
         /// <summary>0 suppressed, 1 lightweight, 2 resolved, 3 fully resolved.</summary>
         internal int State = 2;
@@ -257,7 +257,7 @@ namespace SolidWorks.Interop.sldworks
         internal IEnumerable<PlacedBody> Placed(double[] outer)
         {
             if (State == 0 || Doc == null) return new PlacedBody[0];
-            var transform = Placement.Compose(outer, Data);
+            var transform = Transforms.Compose(outer, Data);
             var part = Doc as PartDoc;
             if (part != null) return part.Bodies.Select(body => new PlacedBody(this, this, body, transform));
             var assembly = Doc as AssemblyDoc;
@@ -331,7 +331,7 @@ namespace SolidWorks.Interop.sldworks
             var feature = Entity() as Feature;
             var surface = Surface();
             var frame = feature != null && feature.Specific is RefPlane ? ((RefPlane)feature.Specific).Frame : surface != null && surface.IsPlane() ? surface.Frame : null;
-            return frame == null ? null : new[] { Placement.Point(Component.Data, frame.Origin), Placement.Vector(Component.Data, frame.Normal) };
+            return frame == null ? null : new[] { Transforms.Point(Component.Data, frame.Origin), Transforms.Vector(Component.Data, frame.Normal) };
         }
 
         /// <summary>The cylinder's axis in assembly space: a point and the direction; null when the entity is not a cylinder.</summary>
@@ -339,7 +339,7 @@ namespace SolidWorks.Interop.sldworks
         {
             var surface = Surface();
             if (surface == null || !surface.IsCylinder()) return null;
-            return new[] { Placement.Point(Component.Data, surface.Data.Take(3).ToArray()), Placement.Vector(Component.Data, surface.Data.Skip(3).Take(3).ToArray()) };
+            return new[] { Transforms.Point(Component.Data, surface.Data.Take(3).ToArray()), Transforms.Vector(Component.Data, surface.Data.Skip(3).Take(3).ToArray()) };
         }
     }
 
@@ -379,7 +379,7 @@ namespace SolidWorks.Interop.sldworks
     /// R p scale + t, where R's rows are values 0-2, 3-5 and 6-8, t is values 9-11 and the scale
     /// value 12.
     /// </summary>
-    internal static class Placement
+    internal static class Transforms
     {
         public static readonly double[] Identity = { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 };
 
@@ -407,7 +407,7 @@ namespace SolidWorks.Interop.sldworks
         public Component2 Leaf { get; private set; }
         public Body2 Body { get; private set; }
         public double[] Transform { get; private set; }
-        public double[] Box { get { return Geometry.BoxOf(Body.Edges.SelectMany(edge => edge.Samples()).Select(point => Placement.Point(Transform, point))); } }
+        public double[] Box { get { return Geometry.BoxOf(Body.Edges.SelectMany(edge => edge.Samples()).Select(point => Transforms.Point(Transform, point))); } }
     }
 
     public class Interference

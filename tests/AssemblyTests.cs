@@ -29,9 +29,9 @@ namespace SolidWorks.Tests
         /// </summary>
         internal static AssemblyDoc Rig(SolidWorksSession session, string folder)
         {
-            SwPart.CreateBasicPart(session, "box", 80, 60, depthMm: 10);
+            SwPart.CreateBasicPart(session, "box", 80, 60, depthMm: 10, direction: false);
             SwPart.CreateProfileFeature(session, new ProfileFeatureSpec { FeatureType = "cut", ProfileType = "circle", RadiusMm = 10, ThroughAll = true, OutputPath = Path.Combine(folder, "plate.SLDPRT") });
-            SwPart.CreateBasicPart(session, "cylinder", radiusMm: 9.5, depthMm: 60, outputPath: Path.Combine(folder, "shaft.SLDPRT"));
+            SwPart.CreateBasicPart(session, "cylinder", radiusMm: 9.5, depthMm: 60, outputPath: Path.Combine(folder, "shaft.SLDPRT"), direction: false);
             var assembly = (AssemblyDoc)SwDocument.NewDocument(session, "assembly");
             SwAssembly.AddComponent(session, Path.Combine(folder, "plate.SLDPRT"), fixComponent: true);
             SwAssembly.AddComponent(session, Path.Combine(folder, "shaft.SLDPRT"), 0, 0, -20);
