@@ -162,11 +162,13 @@ namespace SolidWorks.Interop.sldworks
         {
             Func<string, string> text = value => value.Length + "H" + value;
             var stamp = text(DateTime.Now.ToString("yyyyMMdd.HHmmss", CultureInfo.InvariantCulture));
+            var facets = Facets(doc, 1);
+            var largest = (facets.SelectMany(facet => facet).SelectMany(point => point).Select(Math.Abs).DefaultIfEmpty(0).Max() * 1000).ToString(Real, CultureInfo.InvariantCulture);
             var global = Wrap(new[] { "1H,", "1H;", text(Name(doc)), text(Path.GetFileName(path)), text("CAD stand-in"), text("1.0"), "32", "38", "6", "308", "15", text(Name(doc)),
-                "1.0", "2", "2HMM", "1", "1.0", stamp, "1.0E-6", "1000.0", "", "", "11", "0", stamp }, 72);
+                "1.0", "2", "2HMM", "1", "1.0", stamp, "1.0E-6", largest, "", "", "11", "0", stamp }, 72);
             var entries = new List<string>();
             var parameters = new List<string>();
-            foreach (var facet in Facets(doc, 1))
+            foreach (var facet in facets)
             {
                 int first = parameters.Count + 1;
                 var pointer = (entries.Count + 1).ToString().PadLeft(8);
