@@ -453,7 +453,8 @@ namespace SolidWorks.Interop.sldworks
                 .Where(component => !component.ExcludeFromBOM && !component.IsSuppressed()
                     && (bomType != 2 || string.Equals(Path.GetExtension(component.GetPathName()), ".sldprt", StringComparison.OrdinalIgnoreCase)));
             var table = new BomTableAnnotation { Position = new[] { x, y } };
-            table.Rows.Add(new[] { "ITEM NO.", "PART NUMBER", "CONFIGURATION", "QTY." });
+            // The table template's last line names the four columns.
+            table.Rows.Add(File.ReadAllLines(tableTemplate).Last(line => line.Trim().Length > 0).Split(','));
             foreach (var group in components.GroupBy(component => Path.GetFileNameWithoutExtension(component.GetPathName()) + "\n" + component.ReferencedConfiguration))
                 table.Rows.Add(new[] { table.Rows.Count.ToString() }.Concat(group.Key.Split('\n')).Concat(new[] { group.Count().ToString() }).ToArray());
             Tables.Add(table);

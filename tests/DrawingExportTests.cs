@@ -16,6 +16,7 @@ namespace SolidWorks.Tests
     {
         private readonly string folder = Programs.TemporaryFolder("drawing");
         private readonly string template = Path.Combine(Programs.Repository, "stubs", "templates", "Drawing.drwdot");
+        private readonly string format = Path.Combine(Programs.Repository, "stubs", "templates", "A3-landscape.slddrt");
         private readonly string part;
 
         /// <summary>A 40 x 30 x 10 mm plate with its sketch dimensioned, saved for the jobs to draw.</summary>
@@ -94,7 +95,7 @@ namespace SolidWorks.Tests
                         // The front view of the plate is centred at (140, 148.5) mm on the A3 sheet.
                         edit("section-view", new object[] { "parentViewName", "Drawing View1", "lineStartX_mm", 100, "lineStartY_mm", 150, "lineEndX_mm", 180, "lineEndY_mm", 150, "x_mm", 140, "y_mm", 60, "label", "B" }),
                         edit("detail-view", new object[] { "parentViewIndex", 1, "circleCenterX_mm", 160, "circleCenterY_mm", 163.5, "radius_mm", 8, "x_mm", 330, "y_mm", 80, "label", "C" }),
-                        edit("sheet-format", new object[] { "templatePath", template }),
+                        edit("sheet-format", new object[] { "templatePath", format }),
                         edit("new-sheet", new object[] { "sheetName", "Parts list", "paperSize", "A4" })
                     } }
             };
@@ -109,9 +110,30 @@ namespace SolidWorks.Tests
             Assert.Equal(4, Count(result, "drawingDimensionCount"));
             Assert.Equal(2, Count(result, "drawingNoteCount"));
             Assert.Equal(6, Count(result, "modelViewCount"));
-            Assert.Equal(new[] { template, "" }, ((ArrayList)result["sheetTemplates"]).Cast<string>());
+            Assert.Equal(new[] { format, "" }, ((ArrayList)result["sheetTemplates"]).Cast<string>());
             AssertOutputs(result, "drawing", "pdf");
             Assert.Equal(2, ((ArrayList)result["previews"]).Count);
+        }
+
+        [Fact]
+        public void BomListsTheAssemblysPartsOnItsDrawing()
+        {
+            var assembly = Path.Combine(folder, "pair.SLDASM");
+            using (var session = SwConnect.Connect())
+            {
+                var document = SwDocument.NewDocument(session, "assembly");
+                SwAssembly.AddComponent(session, part);
+                SwAssembly.AddComponent(session, part, 60);
+                SwDocument.SaveDocument(session, document, assembly);
+            }
+            var job = CreateJob();
+            job["modelPath"] = assembly;
+            job["edits"] = new object[] { new Dictionary<string, object> { { "kind", "bom" }, { "x_mm", 300 }, { "y_mm", 200 }, { "templatePath", Path.Combine(Programs.Repository, "stubs", "templates", "bom-standard.sldbomtbt") } } };
+            var (exitCode, output, result) = Run(job);
+            Assert.True(exitCode == 0, output);
+            Assert.Equal(1, Count(result, "bomCount"));
+            // The header and one row for the plate, twice over.
+            Assert.Equal(2, Count(result, "bomRowCount"));
         }
 
         [Fact]
