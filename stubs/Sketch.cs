@@ -41,6 +41,7 @@ namespace SolidWorks.Interop.sldworks
 
         public SketchSegment CreateLine(double x1, double y1, double z1, double x2, double y2, double z2)
         {
+            if (ActiveSketch != null && ActiveSketch.Space) return Add(new SketchSegment("line3d", new[] { x1, y1, z1, x2, y2, z2 }));
             return Add(new SketchLine(x1, y1, x2, y2));
         }
         public SketchSegment CreateCenterLine(double x1, double y1, double z1, double x2, double y2, double z2)
