@@ -102,6 +102,7 @@ namespace SolidWorks.Interop.sldworks
                     var openings = new Dictionary<double, List<Loop2>>();
                     var tool = Geometry.Sweep(region, sketch.Frame, low, high, true, height => height > extent[0] + 1e-7 && height < extent[1] - 1e-7, openings);
                     if (!Geometry.Overlap(box, tool.Box)) continue;
+                    HoleWalls.Split(body, sketch.Frame, region, low, high);
                     body.Merge(tool);
                     foreach (var opening in openings) Geometry.Pierce(body, sketch.Frame, opening.Key, opening.Value, region.Area);
                     cut = true;
