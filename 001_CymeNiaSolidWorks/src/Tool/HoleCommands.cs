@@ -271,20 +271,20 @@ namespace CymeNia.SolidWorks.Tool
                     else if (segment.Internal) result.SlotArcCandidates.Add(segment);
                 }
             }
-            result.Groups.AddRange(Group(result.Holes));
+            result.Groups.AddRange(Group(result.Holes, false));
             return result;
         }
 
-        private static IEnumerable<HoleGroup> Group(IEnumerable<HoleSegment> segments)
+        private static IEnumerable<HoleGroup> Group(IEnumerable<HoleSegment> segments, bool sameDiameter = true)
         {
             var groups = new List<HoleGroup>();
             foreach (var segment in segments)
             {
                 // A segment joins an existing group only if all of these hold: its axis is
                 // parallel within 1e-5, it lies within 0.05 mm of the group's axis line, it is on
-                // the same body, and its diameter is within 0.01 mm of the group's first segment.
-                // The group keeps the first segment's position and axis.
-                var group = groups.FirstOrDefault(value => Math.Abs(1 - Math.Abs(Dot(value.Axis, segment.Axis))) <= 1e-5 && AxisDistance(segment.PositionMm, value.PositionMm, value.Axis) <= 0.05 && value.Segments.Any() && value.Segments[0].BodyIndex == segment.BodyIndex && Math.Abs(value.Segments[0].DiameterMm - segment.DiameterMm) <= 0.01);
+                // the same body, and, for split cylinders, its diameter is within 0.01 mm of the
+                // group's first segment. The group keeps the first segment's position and axis.
+                var group = groups.FirstOrDefault(value => Math.Abs(1 - Math.Abs(Dot(value.Axis, segment.Axis))) <= 1e-5 && AxisDistance(segment.PositionMm, value.PositionMm, value.Axis) <= 0.05 && value.Segments.Any() && value.Segments[0].BodyIndex == segment.BodyIndex && (!sameDiameter || Math.Abs(value.Segments[0].DiameterMm - segment.DiameterMm) <= 0.01));
                 if (group == null) { group = new HoleGroup(segment.PositionMm, segment.Axis); groups.Add(group); }
                 group.Segments.Add(segment);
             }
