@@ -17,8 +17,6 @@ namespace SolidWorks.Interop.sldworks
         public double[] Normal { get; private set; }
 
         public static readonly Frame Front = new Frame(new double[3], new double[] { 1, 0, 0 }, new double[] { 0, 1, 0 }, new double[] { 0, 0, 1 });
-        public static readonly Frame Top = new Frame(new double[3], new double[] { 1, 0, 0 }, new double[] { 0, 0, -1 }, new double[] { 0, 1, 0 });
-        public static readonly Frame Right = new Frame(new double[3], new double[] { 0, 0, -1 }, new double[] { 0, 1, 0 }, new double[] { 1, 0, 0 });
 
         /// <summary>The model point at sketch coordinates x, y and height z along the normal.</summary>
         public double[] At(double x, double y, double z)
