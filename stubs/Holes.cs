@@ -119,14 +119,7 @@ namespace SolidWorks.Interop.sldworks
         {
             var local = Geometry.Subtract(point, frame.Origin);
             double x = Geometry.Dot(local, frame.X), y = Geometry.Dot(local, frame.Y);
-            return region.Loops.Count(loop =>
-            {
-                bool result = false;
-                var polygon = loop.Polygon;
-                for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
-                    if ((polygon[i][1] > y) != (polygon[j][1] > y) && x < (polygon[j][0] - polygon[i][0]) * (y - polygon[i][1]) / (polygon[j][1] - polygon[i][1]) + polygon[i][0]) result = !result;
-                return result;
-            }) % 2 == 1;
+            return region.Loops.Count(loop => loop.Contains(x, y)) % 2 == 1;
         }
 
         /// <summary>The angle between an inside and an outside one where the region's boundary crosses, by bisection.</summary>

@@ -298,10 +298,11 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>The loop's corners, where one segment meets the next; none for a lone circle.</summary>
         public IList<double[]> Corners { get { return Pieces.Count == 1 && Pieces[0].Segment.Kind == "circle" ? new double[0][] : Pieces.Select(piece => piece.Start).ToList(); } }
 
-        public bool Contains(ProfileLoop other)
+        public bool Contains(ProfileLoop other) { return other.Area < Area && Contains(other.Polygon[0][0], other.Polygon[0][1]); }
+
+        /// <summary>True when the point lies inside the loop.</summary>
+        public bool Contains(double x, double y)
         {
-            if (other.Area >= Area) return false;
-            double x = other.Polygon[0][0], y = other.Polygon[0][1];
             bool inside = false;
             for (int i = 0, j = Polygon.Count - 1; i < Polygon.Count; j = i++)
                 if ((Polygon[i][1] > y) != (Polygon[j][1] > y) && x < (Polygon[j][0] - Polygon[i][0]) * (y - Polygon[i][1]) / (Polygon[j][1] - Polygon[i][1]) + Polygon[i][0]) inside = !inside;
