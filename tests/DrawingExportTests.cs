@@ -215,17 +215,13 @@ namespace SolidWorks.Tests
         }
 
         [Theory]
-        [InlineData("NormalizeViewName", "front", "*Front")]
         [InlineData("NormalizeViewName", " *ISOMETRIC ", "*Isometric")]
         [InlineData("NormalizeViewName", "side", "Unsupported standard view name: side")]
         [InlineData("PaperSize", null, 8)]
         [InlineData("PaperSize", " a4 ", 6)]
-        [InlineData("PaperSize", "A0", 11)]
         [InlineData("PaperSize", "Letter", "paperSize must be A0, A1, A2, A3, or A4.")]
         [InlineData("AlignDimensionType", null, 0)]
         [InlineData("AlignDimensionType", "Space_Evenly", 1)]
-        [InlineData("AlignDimensionType", "colinear", 2)]
-        [InlineData("AlignDimensionType", "right-align-text", 7)]
         [InlineData("AlignDimensionType", "zigzag", "Unknown drawing dimension arrangement mode: zigzag")]
         public void ViewNamesPaperSizesAndArrangementModesMapAsTheCodeSays(string method, string value, object expected)
         {

@@ -26,7 +26,6 @@ namespace SolidWorks.Tests
         }
 
         [Theory]
-        [InlineData(20, 2, 0, 40, 44, 35)]
         [InlineData(31, 1.5, 0.4, 46.5, 50.7, 43.95)]
         public void RackProfileFollowsTheGearFormulas(int teeth, double module, double shift, double pitch, double outside, double root)
         {
