@@ -461,10 +461,4 @@ namespace SolidWorks.Interop.sldworks
             return found;
         }
     }
-
-    internal static class StandIn
-    {
-        /// <summary>A member whose behaviour another issue brings.</summary>
-        public static NotImplementedException Todo(string member) { return new NotImplementedException("stand-in: " + member); }
-    }
 }
