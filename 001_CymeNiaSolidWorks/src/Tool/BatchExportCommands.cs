@@ -36,7 +36,8 @@ namespace CymeNia.SolidWorks.Tool
                         { "stl_quality", args.String("stl_quality", "fine") }
                     })));
                 }
-                // Only a document this session opened is closed; one already open stays.
+                // Only a document the session owns (it opened or made it) is closed; one that was
+                // open already, and not the session's, stays.
                 if (closeDocuments) session.CloseOwnedDocument(document);
             }
             return new { command = "batch-export", outputDir, fileCount = files.Count, formats, exports, closedDocuments = closeDocuments };
