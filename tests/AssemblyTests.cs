@@ -38,13 +38,6 @@ namespace SolidWorks.Tests
             return assembly;
         }
 
-        /// <summary>A command's result as JSON values.</summary>
-        internal static Dictionary<string, object> Json(object result)
-        {
-            var serializer = new JavaScriptSerializer();
-            return serializer.Deserialize<Dictionary<string, object>>(serializer.Serialize(result));
-        }
-
         private static IList<Dictionary<string, object>> Items(Dictionary<string, object> result, string key)
         {
             return ((IEnumerable)result[key]).Cast<Dictionary<string, object>>().ToList();
@@ -59,7 +52,7 @@ namespace SolidWorks.Tests
         public void AddComponentInsertsTheSavedPartAtItsPosition()
         {
             var assembly = Rig(session, folder);
-            var added = Json(SwAssembly.AddComponent(session, Path.Combine(folder, "shaft.SLDPRT"), 5, 6, 7, "Default"));
+            var added = Programs.Json(SwAssembly.AddComponent(session, Path.Combine(folder, "shaft.SLDPRT"), 5, 6, 7, "Default"));
             var component = (Dictionary<string, object>)added["component"];
             Assert.Equal("shaft-2", component["name"]);
             Assert.Equal(Path.Combine(folder, "shaft.SLDPRT"), component["path"]);
@@ -74,16 +67,16 @@ namespace SolidWorks.Tests
             SwDocument.SaveDocument(session, rig, Path.Combine(folder, "rig.SLDASM"));
             SwDocument.NewDocument(session, "assembly");
             SwAssembly.AddComponent(session, Path.Combine(folder, "rig.SLDASM"));
-            var top = Json(SwAssembly.ListComponents(session));
+            var top = Programs.Json(SwAssembly.ListComponents(session));
             Assert.Equal(new object[] { "rig-1" }, Items(top, "components").Select(item => item["name"]));
-            Assert.Equal(3, Json(SwAssembly.ListComponents(session, false))["count"]);
+            Assert.Equal(3, Programs.Json(SwAssembly.ListComponents(session, false))["count"]);
         }
 
         [Fact]
         public void ComponentKeywordMustMatchExactlyOneComponent()
         {
             Rig(session, folder);
-            Assert.Equal("plate-1", ((Dictionary<string, object>)Json(SwAssembly.SetComponentFixed(session, "PLATE"))["component"])["name"]);
+            Assert.Equal("plate-1", ((Dictionary<string, object>)Programs.Json(SwAssembly.SetComponentFixed(session, "PLATE"))["component"])["name"]);
             Assert.Equal("Component keyword must resolve uniquely: bolt; matches=0.", Assert.Throws<InvalidOperationException>(() => SwAssembly.SetComponentFixed(session, "bolt")).Message);
             Assert.EndsWith("matches=2.", Assert.Throws<InvalidOperationException>(() => SwAssembly.SetComponentFixed(session, "-1")).Message);
         }
@@ -93,15 +86,15 @@ namespace SolidWorks.Tests
         {
             Rig(session, folder);
             Assert.Equal("Component transform read-back verification failed: plate-1", Assert.Throws<InvalidOperationException>(() => SwAssembly.TransformComponent(session, "plate", zMm: 100)).Message);
-            Assert.False((bool)Json(SwAssembly.SetComponentFixed(session, "plate", false))["fixedState"]);
-            Assert.True((bool)Json(SwAssembly.TransformComponent(session, "plate", zMm: 100))["verified"]);
+            Assert.False((bool)Programs.Json(SwAssembly.SetComponentFixed(session, "plate", false))["fixedState"]);
+            Assert.True((bool)Programs.Json(SwAssembly.TransformComponent(session, "plate", zMm: 100))["verified"]);
         }
 
         [Fact]
         public void TransformComponentReadsBackTheMoveAndTheTurnAboutX()
         {
             Rig(session, folder);
-            var result = Json(SwAssembly.TransformComponent(session, "shaft", 200, 10, 0, 90));
+            var result = Programs.Json(SwAssembly.TransformComponent(session, "shaft", 200, 10, 0, 90));
             var actual = ((IEnumerable)result["actualWithUnits"]).Cast<object>().Select(value => Math.Round(Convert.ToDouble(value), 9));
             Assert.Equal(new[] { 1.0, 0, 0, 0, 0, -1, 0, 1, 0, 0.2, 0.01, 0, 1, 0, 0, 0 }, actual);
         }
@@ -114,9 +107,9 @@ namespace SolidWorks.Tests
         public void PlaneMateTypesMapToTheirCodes(string mateType, int code, string action, double distanceMm, string featureType)
         {
             Rig(session, folder);
-            var result = Json(SwAssembly.AddPlaneMate(session, mateType, "plate", "shaft", "Top Plane", "Top Plane", 5));
+            var result = Programs.Json(SwAssembly.AddPlaneMate(session, mateType, "plate", "shaft", "Top Plane", "Top Plane", 5));
             Assert.Equal(new object[] { action, code, distanceMm }, new[] { result["action"], result["type"], Convert.ToDouble(result["distanceMm"]) });
-            Assert.Equal(featureType, Items(Json(SwAssembly.InspectMates(session)), "items")[1]["type"]);
+            Assert.Equal(featureType, Items(Programs.Json(SwAssembly.InspectMates(session)), "items")[1]["type"]);
         }
 
         [Fact]
@@ -125,8 +118,8 @@ namespace SolidWorks.Tests
             Rig(session, folder);
             Assert.Equal("No cylinder face matched component: plate-1", Assert.Throws<InvalidOperationException>(() => SwAssembly.AddConcentricMate(session, "shaft", "plate", 9, 10, 10.5, 12)).Message);
             // Both limits are inclusive: the hole's radius is 10 mm.
-            Assert.True((bool)Json(SwAssembly.AddConcentricMate(session, "shaft", "plate", 9.5, 9.5, 10, 10, true))["lockRotation"]);
-            var mates = Items(Json(SwAssembly.InspectMates(session)), "items");
+            Assert.True((bool)Programs.Json(SwAssembly.AddConcentricMate(session, "shaft", "plate", 9.5, 9.5, 10, 10, true))["lockRotation"]);
+            var mates = Items(Programs.Json(SwAssembly.InspectMates(session)), "items");
             Assert.Equal(new object[] { "Mates", "Concentric1" }, mates.Select(item => item["name"]));
         }
 
@@ -134,15 +127,15 @@ namespace SolidWorks.Tests
         public void RevoluteJointIsAConcentricMateLeftFreeToTurn()
         {
             Rig(session, folder);
-            Assert.False((bool)Json(SwAssembly.AddRevoluteJoint(session, "shaft", "plate", radiusBMinMm: 9, radiusBMaxMm: 11))["lockRotation"]);
-            Assert.Equal("MateConcentric", Items(Json(SwAssembly.InspectMates(session)), "items")[1]["type"]);
+            Assert.False((bool)Programs.Json(SwAssembly.AddRevoluteJoint(session, "shaft", "plate", radiusBMinMm: 9, radiusBMaxMm: 11))["lockRotation"]);
+            Assert.Equal("MateConcentric", Items(Programs.Json(SwAssembly.InspectMates(session)), "items")[1]["type"]);
         }
 
         [Fact]
         public void GearMateTakesTheTeethRatio()
         {
             Rig(session, folder);
-            var result = Json(SwAssembly.AddGearMate(session, "shaft", "plate", 20, 40));
+            var result = Programs.Json(SwAssembly.AddGearMate(session, "shaft", "plate", 20, 40));
             Assert.Equal(new object[] { 0.5m, true }, new[] { Convert.ToDecimal(result["ratio"]), result["verified"] });
             Assert.Throws<ArgumentOutOfRangeException>(() => SwAssembly.AddGearMate(session, "shaft", "plate", 0, 40));
         }
@@ -151,9 +144,9 @@ namespace SolidWorks.Tests
         public void SuppressedComponentsAreReadBackSuppressedAndUnsuppressed()
         {
             Rig(session, folder);
-            Assert.True((bool)Json(SwAssembly.SetComponentSuppressed(session, "shaft"))["suppressed"]);
-            Assert.Equal(new object[] { false, true }, Items(Json(SwAssembly.ListComponents(session)), "components").Select(item => item["suppressed"]));
-            Assert.False((bool)Json(SwAssembly.SetComponentSuppressed(session, "shaft", false))["suppressed"]);
+            Assert.True((bool)Programs.Json(SwAssembly.SetComponentSuppressed(session, "shaft"))["suppressed"]);
+            Assert.Equal(new object[] { false, true }, Items(Programs.Json(SwAssembly.ListComponents(session)), "components").Select(item => item["suppressed"]));
+            Assert.False((bool)Programs.Json(SwAssembly.SetComponentSuppressed(session, "shaft", false))["suppressed"]);
         }
 
         [Fact]
@@ -163,23 +156,23 @@ namespace SolidWorks.Tests
             SwPart.CreateBasicPart(session, "cylinder", radiusMm: 15, depthMm: 8, outputPath: collar);
             Rig(session, folder);
             SwAssembly.AddConcentricMate(session, "shaft", "plate");
-            var result = Json(SwAssembly.ReplaceComponent(session, "shaft", collar, updateMates: true));
+            var result = Programs.Json(SwAssembly.ReplaceComponent(session, "shaft", collar, updateMates: true));
             Assert.Equal(new object[] { "shaft-1", collar, 1 }, new[] { result["oldName"], result["replacementPath"], result["candidateMatches"] });
-            Assert.Equal(new object[] { "plate-1", "collar-1" }, Items(Json(SwAssembly.ListComponents(session)), "components").Select(item => item["name"]));
-            Assert.Equal(2, Json(SwAssembly.InspectMates(session))["count"]);
+            Assert.Equal(new object[] { "plate-1", "collar-1" }, Items(Programs.Json(SwAssembly.ListComponents(session)), "components").Select(item => item["name"]));
+            Assert.Equal(2, Programs.Json(SwAssembly.InspectMates(session))["count"]);
         }
 
         [Fact]
         public void InterferenceOfOverlappingComponentsHasTheOverlapVolume()
         {
             Rig(session, folder);
-            var result = Json(SwAssembly.InspectInterferences(session));
+            var result = Programs.Json(SwAssembly.InspectInterferences(session));
             Assert.Equal(new object[] { "warn", 1 }, new[] { result["status"], result["count"] });
             var item = Items(result, "items").Single();
             Assert.Equal(19 * 19 * 10, Convert.ToDouble(item["volumeMm3"]), 6);
             Assert.Equal(new object[] { "plate-1", "shaft-1" }, ((IEnumerable)item["components"]).Cast<object>());
             SwAssembly.TransformComponent(session, "shaft", 200);
-            Assert.Equal(0, Json(SwAssembly.InspectInterferences(session))["count"]);
+            Assert.Equal(0, Programs.Json(SwAssembly.InspectInterferences(session))["count"]);
         }
 
         [Fact]
@@ -187,8 +180,8 @@ namespace SolidWorks.Tests
         {
             Rig(session, folder);
             SwAssembly.TransformComponent(session, "shaft", zMm: 10);
-            Assert.Equal(0, Json(SwAssembly.InspectInterferences(session))["count"]);
-            var touching = Json(SwAssembly.InspectInterferences(session, treatCoincidenceAsInterference: true));
+            Assert.Equal(0, Programs.Json(SwAssembly.InspectInterferences(session))["count"]);
+            var touching = Programs.Json(SwAssembly.InspectInterferences(session, treatCoincidenceAsInterference: true));
             Assert.Equal(0.0, Convert.ToDouble(Items(touching, "items").Single()["volumeMm3"]));
         }
 
@@ -202,7 +195,7 @@ namespace SolidWorks.Tests
             using (var other = SwConnect.Connect())
             {
                 SwDocument.OpenDocument(other, Path.Combine(folder, "rig.SLDASM"));
-                var mates = Items(Json(SwAssembly.InspectMates(other)), "items");
+                var mates = Items(Programs.Json(SwAssembly.InspectMates(other)), "items");
                 Assert.Equal(new[] { "Mates:MateGroup:0", "Distance1:MateDistance:1", "Concentric1:MateConcentric:1" }, mates.Select(item => item["name"] + ":" + item["type"] + ":" + item["depth"]));
             }
         }

@@ -32,7 +32,7 @@ namespace SolidWorks.Tests
         public void DefaultMountIsSavedWithItsParametersAndReopens()
         {
             var part = Path.Combine(folder, "mount.SLDPRT");
-            var result = HoleTests.Json(SwPart.CreateCncMount(session, new CncMountSpec { OutputPath = part }));
+            var result = Programs.Json(SwPart.CreateCncMount(session, new CncMountSpec { OutputPath = part }));
             Assert.Equal(1, result["solid_bodies"]);
             Assert.Equal(13, ((ArrayList)result["features"]).Count);
             Assert.Equal(part, result["path_name"]);
@@ -47,7 +47,7 @@ namespace SolidWorks.Tests
                 Assert.Equal(new[] { 191.0, 196.0, 200.0 }, model.MaterialPropertyValues.Take(3).Select(value => Math.Round(value * 255)));
                 // Four counterbored mount holes: 7 mm through, 13 mm counterbores on the same axes.
                 var corners = new[] { -46.0, 46.0 }.SelectMany(x => new[] { -28.0, 28.0 }.Select(y => new[] { x, y })).ToList();
-                var result2 = HoleTests.Json(SwPart.InspectHoles(other, corners.Select(p => Hole(7, p[0], p[1])).Concat(corners.Select(p => Hole(13, p[0], p[1])))));
+                var result2 = Programs.Json(SwPart.InspectHoles(other, corners.Select(p => Hole(7, p[0], p[1])).Concat(corners.Select(p => Hole(13, p[0], p[1])))));
                 Assert.Equal(4, ((ArrayList)((Dictionary<string, object>)result2["B_Rep"])["compound_hole_groups"]).Count);
             }
         }
@@ -57,12 +57,12 @@ namespace SolidWorks.Tests
         {
             var path = Path.Combine(folder, "changed.json");
             var spec = new CncMountSpec { LengthMm = 150, WidthMm = 100, ThicknessMm = 20, BossHeightMm = 12, MountHoleXMm = 60, MountHoleYMm = 36, DowelHoleXMm = 45, SlotWidthMm = 12, Color = "blue", ParametersPath = path };
-            var result = HoleTests.Json(SwPart.CreateCncMount(session, spec));
+            var result = Programs.Json(SwPart.CreateCncMount(session, spec));
             Assert.Equal(string.Empty, result["path_name"]);
             Assert.Equal(45, Parameters(path)["DowelHoleX"]);
             var model = session.Application.ActiveDoc as SolidWorks.Interop.sldworks.ModelDoc2;
             Assert.Equal(new[] { 50.0, 100.0, 200.0 }, model.MaterialPropertyValues.Take(3).Select(value => Math.Round(value * 255)));
-            var inspection = HoleTests.Json(SwPart.InspectHoles(session, new[] { Hole(7, 60, 36), Hole(5, -45, 0), Hole(5, 45, 0) }));
+            var inspection = Programs.Json(SwPart.InspectHoles(session, new[] { Hole(7, 60, 36), Hole(5, -45, 0), Hole(5, 45, 0) }));
             var envelope = (Dictionary<string, object>)((Dictionary<string, object>)inspection["B_Rep"])["envelope_mm"];
             Assert.Equal(new[] { 150.0, 100.0, 32.0 }, new[] { "x", "y", "z" }.Select(axis => Math.Round(Convert.ToDouble(envelope[axis]), 6)));
         }

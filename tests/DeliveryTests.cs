@@ -35,7 +35,7 @@ namespace SolidWorks.Tests
         {
             SwAssembly.AddComponent(session, Output("shaft.SLDPRT"), 100);
             ((Component2)((object[])assembly.GetComponents(true))[0]).ExcludeFromBOM = true;
-            var result = AssemblyTests.Json(SwDelivery.ExportAssemblyBom(session, Output("bom.csv")));
+            var result = Programs.Json(SwDelivery.ExportAssemblyBom(session, Output("bom.csv")));
             Assert.Equal(new object[] { 1, 2 }, new[] { result["rowsExported"], result["totalQuantity"] });
             var lines = File.ReadAllLines(Output("bom.csv"));
             Assert.Equal("1,shaft,,,2," + Output("shaft.SLDPRT") + ",Default,shaft-1,false", lines[1]);
@@ -47,13 +47,13 @@ namespace SolidWorks.Tests
         [Fact]
         public void PackAndGoCopiesTheAssemblyAndItsParts()
         {
-            var result = AssemblyTests.Json(SwDelivery.PackAndGo(session, Output("pack")));
+            var result = Programs.Json(SwDelivery.PackAndGo(session, Output("pack")));
             Assert.Equal(new object[] { "pass", false, 3 }, new[] { result["stage"], result["usedFallback"], result["count"] });
             // The packed assembly opens with its components from the package.
             using (var other = SwConnect.Connect())
             {
                 SwDocument.OpenDocument(other, Path.Combine(Output("pack"), "rig.SLDASM"));
-                var components = ((IEnumerable)AssemblyTests.Json(SwAssembly.ListComponents(other))["components"]).Cast<Dictionary<string, object>>();
+                var components = ((IEnumerable)Programs.Json(SwAssembly.ListComponents(other))["components"]).Cast<Dictionary<string, object>>();
                 Assert.Equal(new[] { Path.Combine(Output("pack"), "plate.SLDPRT"), Path.Combine(Output("pack"), "shaft.SLDPRT") }, components.Select(item => item["path"]));
             }
             Assert.Throws<IOException>(() => SwDelivery.PackAndGo(session, Output("pack")));
@@ -64,7 +64,7 @@ namespace SolidWorks.Tests
         {
             // The native package leaves suppressed components' files out and cannot be asked to include them.
             SwAssembly.SetComponentSuppressed(session, "shaft");
-            var staged = AssemblyTests.Json(SwDelivery.PackAndGo(session, Output("staged"), overwrite: true));
+            var staged = Programs.Json(SwDelivery.PackAndGo(session, Output("staged"), overwrite: true));
             Assert.Equal(new object[] { "pilot", "SW_PACK_AND_GO_NATIVE_ENUMERATION_INCOMPLETE", Path.Combine(Output("staged"), "pack-and-go-staged-manifest.json") }, new[] { staged["stage"], staged["failureCode"], staged["fallbackReason"] });
             Assert.True(File.Exists(Path.Combine(Output("staged"), "shaft.SLDPRT")));
             Assert.EndsWith("fallback_policy=blocked. Missing: " + Output("shaft.SLDPRT"), Assert.Throws<InvalidOperationException>(() => SwDelivery.PackAndGo(session, Output("blocked"), fallbackPolicy: "blocked")).Message);

@@ -21,12 +21,6 @@ namespace SolidWorks.Tests
 
         public void Dispose() { session.Dispose(); }
 
-        internal static Dictionary<string, object> Json(object value)
-        {
-            var serializer = new JavaScriptSerializer();
-            return serializer.Deserialize<Dictionary<string, object>>(serializer.Serialize(value));
-        }
-
         private static ExpectedHoleSpec Hole(double diameter, params double[] position) { return new ExpectedHoleSpec { DiameterMm = diameter, PositionMm = position }; }
 
         private object Inspect(params ExpectedHoleSpec[] expected) { return SwPart.InspectHoles(session, expected); }
@@ -46,10 +40,10 @@ namespace SolidWorks.Tests
             Hole("counterbore", -25, -15, 6, spec => { spec.CounterboreDiameterMm = 11; spec.CounterboreDepthMm = 5; });
             Hole("countersink", 25, -15, 5, spec => spec.CountersinkDiameterMm = 10);
             Hole("Semicircular-Slot", -10, 22, 6, spec => { spec.SlotEndXMm = 10; spec.SlotEndYMm = 22; });
-            var pattern = Json(SwPart.CreateHolePattern(session, new HoleFeatureSpec { FeatureName = "Row", DiameterMm = 4, ExpectedBodyCount = 1 }, new[] { new Point2Mm(-8, 0), new Point2Mm(8, 0) }));
+            var pattern = Programs.Json(SwPart.CreateHolePattern(session, new HoleFeatureSpec { FeatureName = "Row", DiameterMm = 4, ExpectedBodyCount = 1 }, new[] { new Point2Mm(-8, 0), new Point2Mm(8, 0) }));
             Assert.Equal(2, pattern["count"]);
 
-            var result = Json(SwPart.InspectHoles(session, new[]
+            var result = Programs.Json(SwPart.InspectHoles(session, new[]
             {
                 new ExpectedHoleSpec { Id = "through", DiameterMm = 6, PositionMm = new double[] { -25, 15, 12 }, Axis = new double[] { 0, 0, 1 }, MinimumAxialLengthMm = 20 },
                 Hole(5, 25, 15), Hole(6, -25, -15), Hole(11, -25, -15), Hole(5, 25, -15), Hole(4, -8, 0), Hole(4, 8, 0)
@@ -95,7 +89,7 @@ namespace SolidWorks.Tests
             Hole("through", 0, 0, 10);
             Hole("semicircular_slot", -15, 0, 4, spec => { spec.SlotEndXMm = 15; spec.SlotEndYMm = 0; });
             Assert.Throws<InvalidOperationException>(() => Inspect(Hole(10, 0, 0)));
-            var result = Json(SwPart.InspectHoles(session, new[] { Hole(10, 0, 0) }, mergeSplitCylinders: true));
+            var result = Programs.Json(SwPart.InspectHoles(session, new[] { Hole(10, 0, 0) }, mergeSplitCylinders: true));
             var check = (Dictionary<string, object>)((ArrayList)((Dictionary<string, object>)result["validation"])["checks"])[0];
             Assert.Equal(true, check["merged_split_cylinder"]);
             Assert.Equal(2, check["source_face_count"]);

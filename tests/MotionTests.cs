@@ -29,7 +29,7 @@ namespace SolidWorks.Tests
 
         private static Dictionary<string, object> Study(object result)
         {
-            var motion = (Dictionary<string, object>)AssemblyTests.Json(result)["motion"];
+            var motion = (Dictionary<string, object>)Programs.Json(result)["motion"];
             if (motion.ContainsKey("summary")) motion = (Dictionary<string, object>)motion["summary"];
             return ((IEnumerable)motion["studies"]).Cast<Dictionary<string, object>>().Single();
         }
@@ -37,7 +37,7 @@ namespace SolidWorks.Tests
         [Fact]
         public void AddRotaryMotorCalculatesAndPlaysTheStudy()
         {
-            var result = AssemblyTests.Json(Motor());
+            var result = Programs.Json(Motor());
             Assert.Equal(new object[] { "Spin", "Drive", true, true }, new[] { result["study_name"], result["motor_name"], result["calculated"], result["played"] });
             Assert.Throws<ArgumentOutOfRangeException>(() => Motor(seconds: 0));
             Assert.Equal("No cylinder face matched component: shaft-1", Assert.Throws<InvalidOperationException>(() => SwMotion.AddRotaryMotor(session, "plate", "shaft", rotorRadiusMinMm: 20)).Message);
@@ -66,7 +66,7 @@ namespace SolidWorks.Tests
         {
             Motor(calculate: false);
             Assert.Equal("Motion Study validation failed: Spin has no readable calculation results.; Spin results are missing or out of date.", Assert.Throws<InvalidOperationException>(() => SwMotion.ValidateStudy(session)).Message);
-            Assert.True((bool)AssemblyTests.Json(SwMotion.ValidateStudy(session, requireResults: false))["ok"]);
+            Assert.True((bool)Programs.Json(SwMotion.ValidateStudy(session, requireResults: false))["ok"]);
         }
     }
 }

@@ -60,6 +60,13 @@ namespace SolidWorks.Tests
                 .Select(line => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line)).ToList();
         }
 
+        /// <summary>A command's result as JSON values.</summary>
+        public static Dictionary<string, object> Json(object result)
+        {
+            var serializer = new JavaScriptSerializer();
+            return serializer.Deserialize<Dictionary<string, object>>(serializer.Serialize(result));
+        }
+
         public static string TemporaryFolder(string prefix)
         {
             var folder = Path.Combine(Path.GetTempPath(), prefix + "-" + Guid.NewGuid().ToString("N"));

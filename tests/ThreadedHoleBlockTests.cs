@@ -25,7 +25,7 @@ namespace SolidWorks.Tests
         public void DefaultBlockGetsAChamferedTapDrillACosmeticThreadAndItsReport()
         {
             var part = Path.Combine(folder, "m6-block.SLDPRT");
-            var result = HoleTests.Json(SwPart.CreateThreadedHoleBlock(session, new ThreadedHoleBlockSpec { OutputPath = part }));
+            var result = Programs.Json(SwPart.CreateThreadedHoleBlock(session, new ThreadedHoleBlockSpec { OutputPath = part }));
             Assert.Equal("M6x1.0", result["thread"]);
             // M6 in an 18 mm block: 12 mm of thread in a 13 mm pilot.
             Assert.Equal(12, result["thread_depth_mm"]);
@@ -51,7 +51,7 @@ namespace SolidWorks.Tests
         public void ThroughHoleOnTheTopFaceWritesOnlyItsReport()
         {
             var parameters = Path.Combine(folder, "report.json");
-            var result = HoleTests.Json(SwPart.CreateThreadedHoleBlock(session, new ThreadedHoleBlockSpec { Thread = "m 10", ThroughHole = true, HoleFace = "top", HoleXMm = 8, BlockThicknessMm = 20, MouthChamferMm = 1, VisibleHelix = false, ParametersPath = parameters }));
+            var result = Programs.Json(SwPart.CreateThreadedHoleBlock(session, new ThreadedHoleBlockSpec { Thread = "m 10", ThroughHole = true, HoleFace = "top", HoleXMm = 8, BlockThicknessMm = 20, MouthChamferMm = 1, VisibleHelix = false, ParametersPath = parameters }));
             Assert.Equal("M10x1.5", result["thread"]);
             Assert.Equal(21, result["pilot_depth_mm"]);
             Assert.Equal(0, result["visible_helix_segments"]);
