@@ -89,7 +89,7 @@ namespace SolidWorks.Interop.sldworks
             if (!forPositioningOnly)
             {
                 var group = Features.FirstOrDefault(item => item.TypeName == "MateGroup") ?? AddFeature("Mates", "MateGroup", null);
-                group.Absorb(AddFeature(NextName(kind), "Mate" + kind, mate));
+                group.Absorb(mate.Feature = AddFeature(NextName(kind), "Mate" + kind, mate));
             }
             ClearSelection2(true);
             errorStatus = 0;
@@ -343,13 +343,16 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
-    /// <summary>A mate's type (0 coincident, 1 concentric, 3 parallel, 5 distance, 10 gear), values and the two entities.</summary>
+    /// <summary>A mate's type (0 coincident, 1 concentric, 3 parallel, 5 distance, 10 gear), values and the two entities; it converts to its feature in the tree.</summary>
     public class Mate2
     {
         internal int Type, Align;
         internal bool Flip, LockRotation;
         internal double Distance, Numerator, Denominator;
         internal ComponentEntity[] Entities;
+        internal Feature Feature;
+
+        public static explicit operator Feature(Mate2 mate) { return mate.Feature; }
 
         internal IDictionary<string, object> Save(string name)
         {

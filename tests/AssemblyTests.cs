@@ -189,14 +189,14 @@ namespace SolidWorks.Tests
         public void InspectMatesListsTheMateGroupAndItsMatesAfterReopening()
         {
             var assembly = Rig(session, folder);
-            SwAssembly.AddPlaneMate(session, "distance", "plate", "shaft", distanceMm: 4);
+            SwAssembly.AddPlaneMate(session, "distance", "plate", "shaft", distanceMm: 4, mateName: "Gap4");
             SwAssembly.AddConcentricMate(session, "shaft", "plate");
             SwDocument.SaveDocument(session, assembly, Path.Combine(folder, "rig.SLDASM"));
             using (var other = SwConnect.Connect())
             {
                 SwDocument.OpenDocument(other, Path.Combine(folder, "rig.SLDASM"));
                 var mates = Items(Programs.Json(SwAssembly.InspectMates(other)), "items");
-                Assert.Equal(new[] { "Mates:MateGroup:0", "Distance1:MateDistance:1", "Concentric1:MateConcentric:1" }, mates.Select(item => item["name"] + ":" + item["type"] + ":" + item["depth"]));
+                Assert.Equal(new[] { "Mates:MateGroup:0", "Gap4:MateDistance:1", "Concentric1:MateConcentric:1" }, mates.Select(item => item["name"] + ":" + item["type"] + ":" + item["depth"]));
             }
         }
 

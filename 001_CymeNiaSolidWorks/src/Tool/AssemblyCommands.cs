@@ -480,6 +480,8 @@ namespace CymeNia.SolidWorks.Tool
             {
                 throw new InvalidOperationException("AddMate5 failed; mateType=" + mateType + ", error=" + error + ".");
             }
+            // A given name goes on the mate's feature; without one the default name stays.
+            if (!string.IsNullOrWhiteSpace(name)) ((Feature)mate).Name = name;
             return mate;
         }
 
