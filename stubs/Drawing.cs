@@ -461,6 +461,12 @@ namespace SolidWorks.Interop.sldworks
             return table;
         }
 
+        /// <summary>The table InsertBomTable4 makes; the stand-in's table does not model dissolving part-level rows or displaying as one item.</summary>
+        public BomTableAnnotation InsertBomTable6(bool useAnchorPoint, double x, double y, int anchorType, int bomType, string configuration, string tableTemplate, bool hidden, int indexType, bool detailedCutList, bool dissolvePartLevelRows, bool displayAsOneItem)
+        {
+            return InsertBomTable4(useAnchorPoint, x, y, anchorType, bomType, configuration, tableTemplate, hidden, indexType, detailedCutList);
+        }
+
         internal IDictionary<string, object> Save()
         {
             var record = new Dictionary<string, object>

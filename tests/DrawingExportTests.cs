@@ -128,12 +128,18 @@ namespace SolidWorks.Tests
             }
             var job = CreateJob();
             job["modelPath"] = assembly;
-            job["edits"] = new object[] { new Dictionary<string, object> { { "kind", "bom" }, { "x_mm", 300 }, { "y_mm", 200 }, { "templatePath", Path.Combine(Programs.Repository, "stubs", "templates", "bom-standard.sldbomtbt") } } };
+            var bomTemplate = Path.Combine(Programs.Repository, "stubs", "templates", "bom-standard.sldbomtbt");
+            // The second table, displayed as one item, takes the newer insert call.
+            job["edits"] = new object[]
+            {
+                new Dictionary<string, object> { { "kind", "bom" }, { "x_mm", 300 }, { "y_mm", 200 }, { "templatePath", bomTemplate } },
+                new Dictionary<string, object> { { "kind", "bom" }, { "x_mm", 250 }, { "y_mm", 100 }, { "templatePath", bomTemplate }, { "displayAsOneItem", true } }
+            };
             var (exitCode, output, result) = Run(job);
             Assert.True(exitCode == 0, output);
-            Assert.Equal(1, Count(result, "bomCount"));
-            // The header and one row for the plate, twice over.
-            Assert.Equal(2, Count(result, "bomRowCount"));
+            Assert.Equal(2, Count(result, "bomCount"));
+            // Each table has the header and one row for the plate, twice over.
+            Assert.Equal(4, Count(result, "bomRowCount"));
         }
 
         [Fact]
