@@ -102,25 +102,27 @@ namespace SolidWorks.Interop.sldworks
 
         /// <summary>
         /// Replaces the selected components (with all instances of their file when asked) by the
-        /// given file. Their mates follow them to the new file's entities of the same name or
-        /// place when mates are updated or reattached, and are deleted otherwise.
+        /// given file, in the configuration named when useConfigChoice is 1 (chosen by hand) and
+        /// in its default one when it is 0 (matched by name). Their mates follow them to the new
+        /// file's entities of the same name or place when mates are reattached, and are deleted
+        /// otherwise.
         /// </summary>
-        public bool ReplaceComponents2(string fileName, string configName, bool updateMates, int replaceAllInstances, bool reattachMates)
+        public bool ReplaceComponents2(string fileName, string configName, bool replaceAllInstance, int useConfigChoice, bool reAttachMates)
         {
             var chosen = Selected<Component2>().Where(item => Components.Contains(item)).ToList();
             var document = Resolve(fileName);
             if (chosen.Count == 0 || document == null) return false;
-            if (replaceAllInstances != 0) chosen = Components.Where(item => chosen.Any(other => string.Equals(other.Path, item.Path, StringComparison.OrdinalIgnoreCase))).ToList();
+            if (replaceAllInstance) chosen = Components.Where(item => chosen.Any(other => string.Equals(other.Path, item.Path, StringComparison.OrdinalIgnoreCase))).ToList();
             foreach (var component in chosen)
             {
-                if (!updateMates && !reattachMates)
+                if (!reAttachMates)
                     foreach (var mate in MateFeatures().Where(item => ((Mate2)item.Specific).Entities.Any(entity => entity.Component == component)).ToList())
                         mate.Parent.Children.Remove(mate);
                 component.Name2 = null; // so that its own old name is free for the new one
                 component.Name2 = ComponentName(document.PathName);
                 component.Doc = document;
                 component.Path = document.PathName;
-                component.ReferencedConfiguration = string.IsNullOrEmpty(configName) ? Component2.DefaultConfiguration : configName;
+                component.ReferencedConfiguration = useConfigChoice != 1 || string.IsNullOrEmpty(configName) ? Component2.DefaultConfiguration : configName;
             }
             return true;
         }

@@ -156,9 +156,11 @@ namespace SolidWorks.Tests
             SwPart.CreateBasicPart(session, "cylinder", radiusMm: 15, depthMm: 8, outputPath: collar);
             Rig(session, folder);
             SwAssembly.AddConcentricMate(session, "shaft", "plate");
-            var result = Programs.Json(SwAssembly.ReplaceComponent(session, "shaft", collar, updateMates: true));
+            SwAssembly.AddComponent(session, Path.Combine(folder, "shaft.SLDPRT"), 100);
+            // Only the one instance is replaced: updating mates is not replacing all instances.
+            var result = Programs.Json(SwAssembly.ReplaceComponent(session, "shaft-1", collar, updateMates: true));
             Assert.Equal(new object[] { "shaft-1", collar, 1 }, new[] { result["oldName"], result["replacementPath"], result["candidateMatches"] });
-            Assert.Equal(new object[] { "plate-1", "collar-1" }, Items(Programs.Json(SwAssembly.ListComponents(session)), "components").Select(item => item["name"]));
+            Assert.Equal(new object[] { "plate-1", "collar-1", "shaft-2" }, Items(Programs.Json(SwAssembly.ListComponents(session)), "components").Select(item => item["name"]));
             Assert.Equal(2, Programs.Json(SwAssembly.InspectMates(session))["count"]);
         }
 

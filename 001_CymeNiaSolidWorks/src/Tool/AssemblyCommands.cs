@@ -218,12 +218,14 @@ namespace CymeNia.SolidWorks.Tool
             model.ClearSelection2(true);
             if (!component.Select4(false, null, false)) throw new InvalidOperationException("Component selection failed: " + oldName);
             // The replacement acts on the current selection, which is why the component is
-            // selected alone just before this call. replace_all_instances is sent as 1 or 0.
+            // selected alone just before this call. A named configuration is chosen by hand (1);
+            // without one the configuration is matched by name (0). Updating mates reattaches them.
+            string configuration = args.String("configuration", string.Empty);
             bool result = assembly.ReplaceComponents2(replacement,
-                args.String("configuration", string.Empty),
-                args.Boolean("update_mates", args.Boolean("updateMates", false)),
-                args.Boolean("replace_all_instances", args.Boolean("replaceAllInstances", false)) ? 1 : 0,
-                args.Boolean("reattach_mates", args.Boolean("reattachMates", true)));
+                configuration,
+                args.Boolean("replace_all_instances", args.Boolean("replaceAllInstances", false)),
+                string.IsNullOrEmpty(configuration) ? 0 : 1,
+                args.Boolean("reattach_mates", args.Boolean("reattachMates", true)) || args.Boolean("update_mates", args.Boolean("updateMates", false)));
             model.ClearSelection2(true);
             model.ForceRebuild3(false);
             // Only top-level components are searched for the replacement path. result and the
