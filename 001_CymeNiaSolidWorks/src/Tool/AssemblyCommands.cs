@@ -113,6 +113,7 @@ namespace CymeNia.SolidWorks.Tool
             var secondEntity = FindCylinder(second, Mm(args.Double("radius_b_min_mm", args.Double("radiusBMinMm", 0))), OptionalMaxMm(args, "radius_b_max_mm", "radiusBMaxMm"));
             SelectPair(model, firstEntity, secondEntity);
             string name = args.String("mate_name", args.String("mateName", null));
+            int matesBefore = CollectMateFeatures(model).Count;
             AddMate(assembly, 10, 0, false, name, firstTeeth, secondTeeth);
             model.ForceRebuild3(false);
             return new
@@ -124,7 +125,7 @@ namespace CymeNia.SolidWorks.Tool
                 firstTeeth,
                 secondTeeth,
                 ratio = firstTeeth / secondTeeth,
-                verified = CollectMateFeatures(model).Count > 0
+                verified = CollectMateFeatures(model).Count > matesBefore
             };
         }
 
