@@ -157,7 +157,7 @@ namespace SolidWorks.Interop.sldworks
         public void ViewZoomtofit2() { }
         public void ShowNamedView2(string name, int id) { ViewOrientation = id; }
         public void SetUserPreferenceIntegerValue(int preference, int value) { integers[preference] = value; }
-        internal int IntegerPreference(int preference) { int value; return integers.TryGetValue(preference, out value) ? value : 0; }
+        internal int IntegerPreference(int preference, int unset = 0) { int value; return integers.TryGetValue(preference, out value) ? value : unset; }
 
         public object FirstFeature() { return IFirstFeature(); }
         public Feature IFirstFeature() { return Features.FirstOrDefault(); }

@@ -50,8 +50,8 @@ namespace SolidWorks.Interop.sldworks
             exported = true;
             if (extension == ".pdf") Exchange.WritePdf(Doc, fileName);
             else if (extension == ".dxf") Exchange.WriteDxf(Doc, fileName);
-            // STL quality (preference 78): 0 fine, 1 coarse, which keeps every fourth point of a curve.
-            else if (extension == ".stl") Exchange.WriteStl(Doc, fileName, Doc.IntegerPreference(78) == 1 ? 4 : 1);
+            // STL quality (preference 78): 0 coarse, which keeps every fourth point of a curve, 1 fine (also when unset).
+            else if (extension == ".stl") Exchange.WriteStl(Doc, fileName, Doc.IntegerPreference(78, 1) == 0 ? 4 : 1);
             else if (extension == ".step" || extension == ".stp") Exchange.WriteStep(Doc, fileName);
             else if (extension == ".iges" || extension == ".igs") Exchange.WriteIges(Doc, fileName);
             else if (extension == ".x_t") Exchange.WriteParasolid(Doc, fileName);

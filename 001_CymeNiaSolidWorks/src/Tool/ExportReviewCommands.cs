@@ -44,9 +44,9 @@ namespace CymeNia.SolidWorks.Tool
             if (requestedFormat == "stl")
             {
                 var quality = args.String("stl_quality", args.String("stlQuality", "fine"));
-                // Any stl_quality value other than "coarse" writes 0, and the preference stays set
-                // on the document after this call.
-                doc.SetUserPreferenceIntegerValue(StlQualityPreference, quality == "coarse" ? 1 : 0);
+                // "coarse" writes 0 and any other stl_quality value writes 1 (fine), and the
+                // preference stays set on the document after this call.
+                doc.SetUserPreferenceIntegerValue(StlQualityPreference, quality == "coarse" ? 0 : 1);
             }
             DocumentCommands.Save(session, doc, outputPath);
             return new
