@@ -96,6 +96,15 @@ namespace SolidWorks.Tests
         }
 
         [Fact]
+        public void ACountersinkOffTheTopPlanesCentreFindsItsEntryEdge()
+        {
+            // A block hanging below the top plane, whose sketch y runs along -Z.
+            SwPart.CreateProfileFeature(session, new ProfileFeatureSpec { CreateNewPart = true, Plane = "top", WidthMm = 80, HeightMm = 60, DepthMm = 20, Direction = false });
+            Hole("countersink", 20, -10, 5, spec => { spec.Plane = "top"; spec.CountersinkDiameterMm = 10; });
+            Inspect(new ExpectedHoleSpec { DiameterMm = 5, PositionMm = new double[] { 20, 0, 10 }, Axis = new double[] { 0, 1, 0 } });
+        }
+
+        [Fact]
         public void MistakesInAHoleGiveTheCodesOwnErrors()
         {
             Assert.Equal("diameter_mm", Assert.Throws<ArgumentOutOfRangeException>(() => Hole("through", 0, 0, 0)).ParamName);

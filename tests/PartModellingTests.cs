@@ -122,7 +122,7 @@ namespace SolidWorks.Tests
         public void ProfileFeatureBuildsAMidplaneBossAndADimensionedSketch()
         {
             Block();
-            var boss = new ProfileFeatureSpec { FeatureType = "midplane-boss", Plane = "right", ProfileType = "circle", CenterYMm = -5, RadiusMm = 5, DepthMm = 60 };
+            var boss = new ProfileFeatureSpec { FeatureType = "midplane-boss", Plane = "right", ProfileType = "circle", CenterXMm = 5, RadiusMm = 5, DepthMm = 60 };
             SwPart.CreateProfileFeature(session, boss);
             Assert.Equal(new[] { 60.0, 30, 10 }, Size());
             var sketch = new ProfileFeatureSpec { FeatureType = "sketch-only", ProfileType = "line", AutoDimension = true, SketchName = "Guide" };
@@ -207,8 +207,8 @@ namespace SolidWorks.Tests
         public void RibCarriesTheOpenProfileIntoTheBody()
         {
             Block();
-            // On the right plane (sketch x is y, sketch y is z): a chain leaving the block's back face, carried back into it.
-            var rib = new AdvancedPartFeatureSpec { Operation = "rib", ProfileType = "spline", PointsMm = new List<Point2Mm> { new Point2Mm(15, -10), new Point2Mm(0, -25) }, ThicknessMm = 4 };
+            // On the right plane (sketch x is -z): a chain leaving the block's back face, carried back into it.
+            var rib = new AdvancedPartFeatureSpec { Operation = "rib", ProfileType = "spline", PointsMm = new List<Point2Mm> { new Point2Mm(10, 15), new Point2Mm(25, 0) }, ThicknessMm = 4 };
             Assert.Equal("Rib", Field(SwPart.CreateAdvancedFeature(session, rib), "featureType"));
             Assert.Equal(new[] { 40.0, 30, 25 }, Size());
         }

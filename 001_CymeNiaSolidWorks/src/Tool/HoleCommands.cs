@@ -437,10 +437,11 @@ namespace CymeNia.SolidWorks.Tool
         {
             var name = (plane ?? string.Empty).ToLowerInvariant();
             // The sketch x and y are mapped to model coordinates by plane name, checking English
-            // names in lower case and the Chinese names as given. Any other plane is treated as
+            // names in lower case and the Chinese names as given: the top plane's sketch y runs
+            // along -Z and the right plane's sketch x along -Z. Any other plane is treated as
             // lying at z = 0.
-            if (name.Contains("top") || plane.Contains("上视")) return new[] { x, 0.0, y };
-            if (name.Contains("right") || plane.Contains("右视")) return new[] { 0.0, x, y };
+            if (name.Contains("top") || plane.Contains("上视")) return new[] { x, 0.0, -y };
+            if (name.Contains("right") || plane.Contains("右视")) return new[] { 0.0, y, -x };
             return new[] { x, y, 0.0 };
         }
 
