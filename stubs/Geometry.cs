@@ -81,7 +81,8 @@ namespace SolidWorks.Interop.sldworks
         public object GetSurface() { return Surface; }
         public double GetArea() { return Area; }
         public object GetBox() { return Box; }
-        public bool FaceInSurfaceSense() { return Sense; }
+        /// <summary>Whether the face's normal runs with its surface's: not for a hole's wall, which faces the cylinder's axis.</summary>
+        public bool FaceInSurfaceSense() { return !Sense; }
         public object GetEdges() { return AllEdges().Cast<object>().ToArray(); }
         public int GetEdgeCount() { return AllEdges().Count(); }
         public object GetLoops() { return Loops.Cast<object>().ToArray(); }

@@ -52,7 +52,7 @@ namespace SolidWorks.Tests
             var reopened = SwDocument.OpenDocument(session, bored);
             Assert.Equal(1, SwPart.SolidBodyCount(reopened));
             Assert.Equal(8, SizeMm(reopened)[2]);
-            Assert.Contains(SwPart.GetFaces(reopened), face => ((Surface)face.GetSurface()).IsCylinder() && face.FaceInSurfaceSense());
+            Assert.Contains(SwPart.GetFaces(reopened), face => ((Surface)face.GetSurface()).IsCylinder() && !face.FaceInSurfaceSense());
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace SolidWorks.Tests
             return null;
         }
 
-        private static int HoleWalls(ModelDoc2 model) { return SwPart.GetFaces(model).Count(face => ((Surface)face.GetSurface()).IsCylinder() && face.FaceInSurfaceSense()); }
+        private static int HoleWalls(ModelDoc2 model) { return SwPart.GetFaces(model).Count(face => ((Surface)face.GetSurface()).IsCylinder() && !face.FaceInSurfaceSense()); }
 
         [Fact]
         public void BasicPartMeasuresTheBoxAndTheCylinderItBuilt()

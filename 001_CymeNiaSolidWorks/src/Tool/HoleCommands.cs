@@ -257,7 +257,8 @@ namespace CymeNia.SolidWorks.Tool
                         Axis = Normalize(new[] { values[3], values[4], values[5] }),
                         AreaMm2 = area,
                         AxialLengthMm = diameter > 0 ? area / (Math.PI * diameter) : 0,
-                        Internal = face.FaceInSurfaceSense(),
+                        // A hole's wall faces its axis, against the cylinder's outward normal.
+                        Internal = !face.FaceInSurfaceSense(),
                         LoopCount = face.GetLoopCount(),
                         EdgeCount = face.GetEdgeCount(),
                         BodyIndex = bodyIndex,
