@@ -136,6 +136,7 @@ namespace SolidWorks.Tests
         {
             var open = new ProfileFeatureSpec { CreateNewPart = true, ProfileType = "arc" };
             Assert.Equal("profile_type arc is open and cannot create a solid feature.", Assert.Throws<ArgumentException>(() => SwPart.CreateProfileFeature(session, open)).Message);
+            Assert.Null(session.ActiveDocumentRequired().SketchManager.ActiveSketch);
             Assert.Throws<NotSupportedException>(() => SwPart.CreateProfileFeature(session, new ProfileFeatureSpec { FeatureType = "sweep" }));
             Assert.Throws<NotSupportedException>(() => SwPart.CreateProfileFeature(session, new ProfileFeatureSpec { CreateNewPart = true, ProfileType = "star" }));
             var apart = new ProfileFeatureSpec { CreateNewPart = true, ExpectedBodyCount = 1 };

@@ -17,75 +17,84 @@ namespace CymeNia.SolidWorks.Tool {
             // and "center-rectangle" match.
             string type = args.String("profile_type", args.String("profileType", "center-rectangle"))
                 .Trim().ToLowerInvariant().Replace('_', '-');
-            // First InsertSketch(true) opens a sketch; the second call further down closes it, so
-            // every exit path between them that throws leaves the sketch open.
+            // First InsertSketch(true) opens a sketch; the second call further down closes it, and
+            // on an exit path between them that throws, the finally block closes it.
             model.SketchManager.InsertSketch(true);
-            var primary = CreateInsideSketch(model, args, type);
-            global::SolidWorks.Interop.sldworks.SketchSegment axis = null;
-            bool closed = IsClosedType(type, args);
-            // Checked after geometry is drawn, so an open profile rejected here still leaves its
-            // entities in the open sketch.
-            if (requireClosed && !closed) {
-                throw new ArgumentException("profile_type " + type + " is open and cannot create a solid feature.");
-            }
-            bool autoDimension = args.Boolean("auto_dimension", args.Boolean("autoDimension", false));
-            int? autoDimensionStatus = null;
-            int autoDimensionSelected = 0;
-            if (autoDimension) {
-                var autoDimensionResult = AutoDimensionActiveSketch(model);
-                autoDimensionStatus = autoDimensionResult.StatusCode;
-                autoDimensionSelected = autoDimensionResult.SelectedCount;
-                // Any nonzero status is treated as failure, even though the sketch was already
-                // modified.
-                if (autoDimensionResult.StatusCode != 0) {
-                    throw new InvalidOperationException("ISketch.AutoDimension2 rejected the sketch; status=" +
-                        autoDimensionResult.StatusCode + ", selected=" + autoDimensionResult.SelectedCount + ".");
+            try {
+                var primary = CreateInsideSketch(model, args, type);
+                global::SolidWorks.Interop.sldworks.SketchSegment axis = null;
+                bool closed = IsClosedType(type, args);
+                // Checked after geometry is drawn, so an open profile rejected here still leaves its
+                // entities in the sketch.
+                if (requireClosed && !closed) {
+                    throw new ArgumentException("profile_type " + type + " is open and cannot create a solid feature.");
+                }
+                bool autoDimension = args.Boolean("auto_dimension", args.Boolean("autoDimension", false));
+                int? autoDimensionStatus = null;
+                int autoDimensionSelected = 0;
+                if (autoDimension) {
+                    var autoDimensionResult = AutoDimensionActiveSketch(model);
+                    autoDimensionStatus = autoDimensionResult.StatusCode;
+                    autoDimensionSelected = autoDimensionResult.SelectedCount;
+                    // Any nonzero status is treated as failure, even though the sketch was already
+                    // modified.
+                    if (autoDimensionResult.StatusCode != 0) {
+                        throw new InvalidOperationException("ISketch.AutoDimension2 rejected the sketch; status=" +
+                            autoDimensionResult.StatusCode + ", selected=" + autoDimensionResult.SelectedCount + ".");
+                    }
+                }
+                // Centerline is added after auto-dimensioning so it is not dimensioned with the
+                // profile; default runs from (0,-50) to (0,50) mm along the Y axis.
+                if (addRevolveAxis) {
+                    double ax1 = Mm(args.Double("axis_x1_mm", args.Double("axisX1Mm", 0)));
+                    double ay1 = Mm(args.Double("axis_y1_mm", args.Double("axisY1Mm", -50)));
+                    double ax2 = Mm(args.Double("axis_x2_mm", args.Double("axisX2Mm", 0)));
+                    double ay2 = Mm(args.Double("axis_y2_mm", args.Double("axisY2Mm", 50)));
+                    axis = model.SketchManager.CreateCenterLine(ax1, ay1, 0, ax2, ay2, 0);
+                    if (axis == null) throw new InvalidOperationException("Revolve centerline creation failed.");
+                }
+                // Slot and spline paths can return null; the first segment of the active sketch stands
+                // in, which must happen before the sketch is closed.
+                if (primary == null) {
+                    var active = model.SketchManager.ActiveSketch;
+                    var segments = (active == null ? null : active.GetSketchSegments()) as object[];
+                    primary = segments == null || segments.Length == 0 ? null : segments[0] as global::SolidWorks.Interop.sldworks.SketchSegment;
+                }
+                if (primary == null) throw new InvalidOperationException("No sketch segment was captured.");
+                model.SketchManager.InsertSketch(true);
+                model.ClearSelection2(true);
+                var selMgr = model.SelectionManager as global::SolidWorks.Interop.sldworks.SelectionMgr;
+                // A missing selection manager reports -1, which fails the emptiness check just like
+                // leftover selections.
+                int selectionCount = selMgr == null ? -1 : selMgr.GetSelectedObjectCount2(-1);
+                if (selectionCount != 0) throw new InvalidOperationException("Selection set was not empty after sketch exit.");
+                var sketchFeature = FindNewSketchFeature(model, before);
+                bool axisSelected = false;
+                if (addRevolveAxis) {
+                    // Sketch feature is selected first without appending, then the centerline is
+                    // appended with mark 16 so the revolve can tell profile from axis.
+                    if (!sketchFeature.Select2(false, 0)) throw new InvalidOperationException("Revolve sketch-feature selection failed.");
+                    axisSelected = axis.Select3(true, 16, null);
+                    if (!axisSelected) throw new InvalidOperationException("Revolve axis selection with mark 16 failed.");
+                } else if (!primary.Select2(false, 0)) {
+                    throw new InvalidOperationException("Captured sketch segment selection failed.");
+                }
+                // Counted on the closed sketch feature, so it reflects dimensions that survived the
+                // sketch exit.
+                int displayDimensionCount = CountDisplayDimensions(sketchFeature);
+                if (autoDimension && displayDimensionCount == 0) {
+                    throw new InvalidOperationException("AutoDimension2 returned success but the sketch has no display dimensions.");
+                }
+                return new ProfileSelection(type, primary, sketchFeature, closed, selectionCount,
+                    autoDimension, autoDimensionStatus, autoDimensionSelected, displayDimensionCount, axisSelected);
+            } finally {
+                // A throw before the sketch closes still closes it, so later operations do not run
+                // inside it.
+                if (model.SketchManager.ActiveSketch != null) {
+                    model.SketchManager.InsertSketch(true);
+                    model.ClearSelection2(true);
                 }
             }
-            // Centerline is added after auto-dimensioning so it is not dimensioned with the
-            // profile; default runs from (0,-50) to (0,50) mm along the Y axis.
-            if (addRevolveAxis) {
-                double ax1 = Mm(args.Double("axis_x1_mm", args.Double("axisX1Mm", 0)));
-                double ay1 = Mm(args.Double("axis_y1_mm", args.Double("axisY1Mm", -50)));
-                double ax2 = Mm(args.Double("axis_x2_mm", args.Double("axisX2Mm", 0)));
-                double ay2 = Mm(args.Double("axis_y2_mm", args.Double("axisY2Mm", 50)));
-                axis = model.SketchManager.CreateCenterLine(ax1, ay1, 0, ax2, ay2, 0);
-                if (axis == null) throw new InvalidOperationException("Revolve centerline creation failed.");
-            }
-            // Slot and spline paths can return null; the first segment of the active sketch stands
-            // in, which must happen before the sketch is closed.
-            if (primary == null) {
-                var active = model.SketchManager.ActiveSketch;
-                var segments = (active == null ? null : active.GetSketchSegments()) as object[];
-                primary = segments == null || segments.Length == 0 ? null : segments[0] as global::SolidWorks.Interop.sldworks.SketchSegment;
-            }
-            if (primary == null) throw new InvalidOperationException("No sketch segment was captured.");
-            model.SketchManager.InsertSketch(true);
-            model.ClearSelection2(true);
-            var selMgr = model.SelectionManager as global::SolidWorks.Interop.sldworks.SelectionMgr;
-            // A missing selection manager reports -1, which fails the emptiness check just like
-            // leftover selections.
-            int selectionCount = selMgr == null ? -1 : selMgr.GetSelectedObjectCount2(-1);
-            if (selectionCount != 0) throw new InvalidOperationException("Selection set was not empty after sketch exit.");
-            var sketchFeature = FindNewSketchFeature(model, before);
-            bool axisSelected = false;
-            if (addRevolveAxis) {
-                // Sketch feature is selected first without appending, then the centerline is
-                // appended with mark 16 so the revolve can tell profile from axis.
-                if (!sketchFeature.Select2(false, 0)) throw new InvalidOperationException("Revolve sketch-feature selection failed.");
-                axisSelected = axis.Select3(true, 16, null);
-                if (!axisSelected) throw new InvalidOperationException("Revolve axis selection with mark 16 failed.");
-            } else if (!primary.Select2(false, 0)) {
-                throw new InvalidOperationException("Captured sketch segment selection failed.");
-            }
-            // Counted on the closed sketch feature, so it reflects dimensions that survived the
-            // sketch exit.
-            int displayDimensionCount = CountDisplayDimensions(sketchFeature);
-            if (autoDimension && displayDimensionCount == 0) {
-                throw new InvalidOperationException("AutoDimension2 returned success but the sketch has no display dimensions.");
-            }
-            return new ProfileSelection(type, primary, sketchFeature, closed, selectionCount,
-                autoDimension, autoDimensionStatus, autoDimensionSelected, displayDimensionCount, axisSelected);
         }
 
         /// <summary>
