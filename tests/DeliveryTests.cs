@@ -64,7 +64,7 @@ namespace SolidWorks.Tests
         {
             // The native package leaves suppressed components' files out and cannot be asked to include them.
             SwAssembly.SetComponentSuppressed(session, "shaft");
-            var staged = Programs.Json(SwDelivery.PackAndGo(session, Output("staged"), overwrite: true));
+            var staged = Programs.Json(SwDelivery.PackAndGo(session, Output("staged")));
             Assert.Equal(new object[] { "pilot", "SW_PACK_AND_GO_NATIVE_ENUMERATION_INCOMPLETE", Path.Combine(Output("staged"), "pack-and-go-staged-manifest.json") }, new[] { staged["stage"], staged["failureCode"], staged["fallbackReason"] });
             Assert.True(File.Exists(Path.Combine(Output("staged"), "shaft.SLDPRT")));
             Assert.EndsWith("fallback_policy=blocked. Missing: " + Output("shaft.SLDPRT"), Assert.Throws<InvalidOperationException>(() => SwDelivery.PackAndGo(session, Output("blocked"), fallbackPolicy: "blocked")).Message);

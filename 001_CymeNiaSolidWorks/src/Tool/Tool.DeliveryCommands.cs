@@ -117,7 +117,7 @@ namespace CymeNia.SolidWorks.Tool
             var dependencies = DependencyPaths(model, source);
             if (includeDrawings)
             {
-                dependencies.AddRange(AssociatedDrawings(source, dependencies));
+                dependencies.AddRange(AssociatedDrawings(source, dependencies).ToList());
             }
             // Drops paths that no longer exist on disk and removes duplicates case-insensitively,
             // so a drawing that is also a reported dependency is counted once.
@@ -314,7 +314,7 @@ namespace CymeNia.SolidWorks.Tool
                 {
                     // If no part-number property is found, the file name stem stands in for it,
                     // and the component name is used when there is no path.
-                    row.PartNumber = Path.GetFileNameWithoutExtension(path) ?? name;
+                    row.PartNumber = path.Length == 0 ? name : Path.GetFileNameWithoutExtension(path);
                 }
                 rows.Add(key, row);
             }
@@ -443,9 +443,10 @@ namespace CymeNia.SolidWorks.Tool
                     throw new InvalidOperationException("Pack and Go fallback filename collision: " + target);
                 }
                 DocumentCommands.EnsureParentDirectory(target);
-                // When overwrite is false, an existing target makes File.Copy throw, which aborts
-                // the staging.
-                File.Copy(file, target, overwrite);
+                // A target that native Pack and Go wrote in this run is replaced. When overwrite is
+                // false, a target that was there before the run makes File.Copy throw, which
+                // aborts the staging.
+                File.Copy(file, target, overwrite || !before.ContainsKey(target));
                 copied.Add(target);
             }
             manifestPath = Path.Combine(outputDir, "pack-and-go-staged-manifest.json");
