@@ -111,7 +111,9 @@ namespace CymeNia.SolidWorks.Tool
                 unitsEnum,
                 VisualReferenceOnly
             };
-            int[] originalIntegers = new int[integerPreferences.Length];
+            // Every original is read before anything is written, so the restore below never
+            // writes a value that was not read.
+            int[] originalIntegers = Array.ConvertAll(integerPreferences, app.GetUserPreferenceIntegerValue);
 
             List<int> togglePreferences = new List<int>();
             List<bool> toggleValues = new List<bool>();
@@ -135,7 +137,7 @@ namespace CymeNia.SolidWorks.Tool
                 "swVrmlStlImportSegmented",
                 args.Boolean("segmented", false));
 
-            bool[] originalToggles = new bool[togglePreferences.Count];
+            bool[] originalToggles = togglePreferences.ConvertAll(app.GetUserPreferenceToggle).ToArray();
             List<object> preferenceWrites = new List<object>();
             SolidWorksClientInterop.ModelDoc2 imported = null;
             bool restored = false;
@@ -199,9 +201,8 @@ namespace CymeNia.SolidWorks.Tool
             }
             finally
             {
-                // Restoring runs over every preference, including ones never read if an earlier
-                // read-back threw; those slots still hold the array defaults of 0 and false, which
-                // are written back.
+                // Restoring runs over every preference, including ones not yet written when an
+                // earlier read-back threw; those get back the values they already had.
                 for (int i = 0; i < integerPreferences.Length; i++)
                 {
                     app.SetUserPreferenceIntegerValue(
