@@ -27,6 +27,7 @@ namespace CymeNia.SolidWorks.Tool
             var relation = RequiredEither(args, "relation_type", "relationType");
             if (!AllowedRelations.Contains(relation))
                 throw new ArgumentException("Unsupported SolidWorks sketch relation: " + relation);
+            var relationsBefore = CountRelations(sketch);
             EditSketch(model, sketch, (active, segments) =>
             {
                 SelectSegments(indexes, segments);
@@ -37,9 +38,9 @@ namespace CymeNia.SolidWorks.Tool
             var relations = CountRelations(sketch);
             if (!model.ForceRebuild3(false))
                 throw new InvalidOperationException("Sketch relation rebuild failed.");
-            // Here rebuilt only means that at least one relation exists; it does not prove that
-            // this call added one.
-            return new { operation = "add-sketch-relation", sketch_name = sketch.Name, relation_type = relation, selected_segment_count = indexes.Count, relation_count = relations, rebuilt = relations > 0 };
+            // rebuilt is true only when the count grew, so a relation that did not apply is not
+            // reported as added.
+            return new { operation = "add-sketch-relation", sketch_name = sketch.Name, relation_type = relation, selected_segment_count = indexes.Count, relation_count = relations, rebuilt = relations > relationsBefore };
         }
 
         public static object AddDimension(SolidWorksSession session, Arguments args)
