@@ -106,10 +106,12 @@ namespace CymeNia.SolidWorks.Tool
                 : new List<CircleSignature>();
 
             // SelectEdges replaces any current selection. InsertFeatureChamfer acts on whatever is
-            // selected, so nothing may touch the selection between these calls.
+            // selected, so nothing may touch the selection between these calls. Tangent edges are
+            // not propagated while unselected circles are preserved, since a propagated chamfer
+            // would run on into the arcs tangent to the selected lines.
             SelectEdges(model, selectedEdges);
             var feature = model.FeatureManager.InsertFeatureChamfer(
-                (int)swFeatureChamferOption_e.swFeatureChamferTangentPropagation,
+                preserveUnselectedCircle ? 0 : (int)swFeatureChamferOption_e.swFeatureChamferTangentPropagation,
                 (int)swChamferType_e.swChamferAngleDistance,
                 PartGeometry.Mm(distanceMm),
                 (45.0 * Math.PI / 180.0),
