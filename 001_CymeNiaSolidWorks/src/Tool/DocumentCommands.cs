@@ -44,7 +44,7 @@ namespace CymeNia.SolidWorks.Tool
                 status = "ok",
                 backend = "csharp-interop",
                 mutatesDocuments = false,
-                activeDocumentPresent = false,
+                activeDocumentPresent = session.Application.ActiveDoc != null,
                 responsive = true,
                 processIs64Bit = Environment.Is64BitProcess,
                 revision = session.Application.RevisionNumber(),
