@@ -74,6 +74,18 @@ namespace SolidWorks.Tests
         }
 
         [Fact]
+        public void LeftoverComRegistrationOfAnUninstalledReleaseIsSkipped()
+        {
+            Register("2022", "2023");
+            // 2022 is uninstalled, but its versioned COM registration is left behind.
+            Directory.Delete(Path.Combine(Installs, "SOLIDWORKS 2022"), true);
+            Directory.Delete(Path.Combine(Store, "LocalMachine", "software", "solidworks", "solidworks 2022"), true);
+            var result = Check("check");
+            Assert.Equal(0, result.ExitCode);
+            Assert.Equal(new[] { "2023" }, ((ArrayList)result.Line["installedVersions"]).Cast<string>());
+        }
+
+        [Fact]
         public void InstallWithoutVersionedComRegistrationFailsDiscovery()
         {
             Register("2023", "2024");

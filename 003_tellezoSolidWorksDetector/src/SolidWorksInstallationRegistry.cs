@@ -134,8 +134,9 @@ namespace _tellezo.SolidWorksDetector
                         using (var progIdKey = classesRoot.OpenSubKey(progId + @"\CLSID"))
                         {
                             string clsid = progIdKey == null ? null : progIdKey.GetValue(null) as string;
-                            // ProgIds without a CLSID or without a LocalServer32 command are
-                            // skipped rather than treated as errors.
+                            // ProgIds without a CLSID, without a LocalServer32 command or whose
+                            // executable no longer exists are skipped rather than treated as
+                            // errors.
                             if (string.IsNullOrWhiteSpace(clsid))
                             {
                                 continue;
@@ -143,7 +144,7 @@ namespace _tellezo.SolidWorksDetector
                             using (var server = classesRoot.OpenSubKey("CLSID\\" + clsid + "\\LocalServer32"))
                             {
                                 string command = server == null ? null : server.GetValue(null) as string;
-                                if (string.IsNullOrWhiteSpace(command))
+                                if (string.IsNullOrWhiteSpace(command) || !File.Exists(ExecutableFromCommand(command)))
                                 {
                                     continue;
                                 }
