@@ -219,9 +219,17 @@ namespace _tellezo.SolidWorksDemo
             }
 
             // The session is made visible, and checked against the expected executable, whether it
-            // was reused or newly started.
+            // was reused or newly started; a session that fails the check is released.
             application.Visible = true;
-            ValidateExecutable(application, expectedExecutablePath, expectedReleaseName);
+            try
+            {
+                ValidateExecutable(application, expectedExecutablePath, expectedReleaseName);
+            }
+            catch
+            {
+                ReleaseCom(application);
+                throw;
+            }
             return application;
         }
 
