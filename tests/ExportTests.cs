@@ -52,6 +52,8 @@ namespace SolidWorks.Tests
             SwExport.ExportActive(session, In("coarse.stl"), "stl", "coarse");
             Func<string, int> facets = name => Regex.Matches(File.ReadAllText(In(name)), "endfacet").Count;
             Assert.InRange(facets("coarse.stl"), 12, facets("fine.stl") / 2);
+            SwExport.ExportActive(session, In("by-extension.stl"));
+            Assert.Equal(facets("fine.stl"), facets("by-extension.stl"));
         }
 
         [Fact]

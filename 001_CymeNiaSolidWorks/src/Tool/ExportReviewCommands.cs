@@ -39,9 +39,9 @@ namespace CymeNia.SolidWorks.Tool
             outputPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(outputPath));
             var requestedFormat = args.String("export_format", args.String("exportFormat", "")).ToLowerInvariant();
             // The extension comes from export_format only when the path has none; an existing
-            // extension always wins over the requested format.
+            // extension always wins over the requested format, and so decides the STL quality.
             if (string.IsNullOrWhiteSpace(Path.GetExtension(outputPath))) outputPath += ExtensionFor(requestedFormat);
-            if (requestedFormat == "stl")
+            if (string.Equals(Path.GetExtension(outputPath), ".stl", StringComparison.OrdinalIgnoreCase))
             {
                 var quality = args.String("stl_quality", args.String("stlQuality", "fine"));
                 // "coarse" writes 0 and any other stl_quality value writes 1 (fine), and the
