@@ -34,6 +34,8 @@ namespace SolidWorks.Tests
         public void ExportAssemblyBomListsTheComponentsAndExcludedOnesOnRequest()
         {
             SwAssembly.AddComponent(session, Output("shaft.SLDPRT"), 100);
+            SwAssembly.AddComponent(session, Output("shaft.SLDPRT"), 200);
+            SwAssembly.SetComponentSuppressed(session, "shaft-3");
             ((Component2)((object[])assembly.GetComponents(true))[0]).ExcludeFromBOM = true;
             var result = Programs.Json(SwDelivery.ExportAssemblyBom(session, Output("bom.csv")));
             Assert.Equal(new object[] { 1, 2 }, new[] { result["rowsExported"], result["totalQuantity"] });

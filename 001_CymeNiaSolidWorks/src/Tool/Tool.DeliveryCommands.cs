@@ -274,13 +274,13 @@ namespace CymeNia.SolidWorks.Tool
         private static List<BomRow> CollectBom(AssemblyDoc assembly, bool includeExcluded)
         {
             // GetComponents(false) returns every level of the tree, not just top-level components.
-            // A null result is treated as an empty assembly.
+            // A null result is treated as an empty assembly. Suppressed components are left out.
             var items = (assembly.GetComponents(false) as object[]) ?? new object[0];
             var rows = new Dictionary<string, BomRow>(StringComparer.OrdinalIgnoreCase);
             foreach (var component in items.Select(item => item as Component2).Where(item => item != null))
             {
                 var excluded = component.ExcludeFromBOM;
-                if (excluded && !includeExcluded)
+                if ((excluded && !includeExcluded) || component.IsSuppressed())
                 {
                     continue;
                 }
