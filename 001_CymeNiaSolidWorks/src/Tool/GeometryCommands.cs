@@ -276,10 +276,11 @@ namespace CymeNia.SolidWorks.Tool
 
             SelectEdges(model, selectedEdges);
             // The returned object is cast to Feature below. A null or non-Feature result is
-            // treated as failure.
+            // treated as failure. As with the chamfer, tangent edges are not propagated while
+            // unselected circles are preserved.
             var filletObject = model.FeatureManager.FeatureFillet(
-                (int)(swFeatureFilletOptions_e.swFeatureFilletPropagate |
-                    swFeatureFilletOptions_e.swFeatureFilletUniformRadius |
+                (preserveUnselectedCircle ? 0 : (int)swFeatureFilletOptions_e.swFeatureFilletPropagate) |
+                (int)(swFeatureFilletOptions_e.swFeatureFilletUniformRadius |
                     swFeatureFilletOptions_e.swFeatureFilletAttachEdges |
                     swFeatureFilletOptions_e.swFeatureFilletKeepFeatures),
                 PartGeometry.Mm(radiusMm), 0, 0, null, null, null);
