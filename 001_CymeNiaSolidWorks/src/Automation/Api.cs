@@ -45,7 +45,7 @@ namespace CymeNia.SolidWorks.Automation
         /// confirm_task_owned is always sent as true. document_type is added only when the caller
         /// gives one, so an absent value is not sent as zero.
         /// </summary>
-        public static object CloseVerifiedTaskDocument(SolidWorksSession session,string path=null,string title=null,int? documentType=null){Dictionary<string,object> m=ApiBridge.Map("path",path,"title",title,"confirm_task_owned",true);if(documentType.HasValue){m["document_type"]=documentType.Value;}return DocumentCommands.CloseExplicitTaskDocument(session.Inner,new Arguments(m));}
+        public static object CloseVerifiedTaskDocument(SolidWorksSession session,string path=null,string title=null,int? documentType=null){Dictionary<string,object> values=ApiBridge.Map("path",path,"title",title,"confirm_task_owned",true);if(documentType.HasValue){values["document_type"]=documentType.Value;}return DocumentCommands.CloseExplicitTaskDocument(session.Inner,new Arguments(values));}
     }
 
     /// <summary>

@@ -165,10 +165,10 @@ namespace CymeNia.SolidWorks.Automation
                 var end = expanded.IndexOf('"', 1);
                 if (end > 1) return expanded.Substring(1, end - 1);
             }
-            var exe = expanded.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            var index = expanded.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
             // For an unquoted command the path is cut right after the first ".exe", so trailing
             // switches are dropped even when the path contains spaces.
-            if (exe >= 0) return expanded.Substring(0, exe + 4).Trim();
+            if (index >= 0) return expanded.Substring(0, index + 4).Trim();
             throw new InvalidOperationException("SolidWorks COM LocalServer32 does not contain an executable: " + command);
         }
 

@@ -122,14 +122,14 @@ namespace CymeNia.SolidWorks.Automation
                 2 * Math.PI / spec.ToothCount, spec.ChordToleranceMm, ref acceptedDeviation);
             var points = new List<Point2Mm>(tooth.Count * spec.ToothCount);
             double pitch = 2 * Math.PI / spec.ToothCount;
-            for (int tooth_index = 0; tooth_index < spec.ToothCount; tooth_index++)
+            for (int toothIndex = 0; toothIndex < spec.ToothCount; toothIndex++)
             {
-                double angle = tooth_index * pitch;
+                double angle = toothIndex * pitch;
                 // After the first tooth, skip point 0; it repeats the last point of the previous
                 // tooth, which ends on the root arc at this tooth's start angle.
-                for (int point_index = tooth_index == 0 ? 0 : 1; point_index < tooth.Count; point_index++)
+                for (int pointIndex = toothIndex == 0 ? 0 : 1; pointIndex < tooth.Count; pointIndex++)
                 {
-                    V2 point = tooth[point_index].Rotate(angle);
+                    V2 point = tooth[pointIndex].Rotate(angle);
                     points.Add(new Point2Mm(point.X, point.Y));
                 }
             }

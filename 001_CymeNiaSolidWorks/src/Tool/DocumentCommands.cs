@@ -168,15 +168,15 @@ namespace CymeNia.SolidWorks.Tool
             var matchedDocumentType = matches[0].GetType();
             // CloseDoc takes a title, not a path, so the title of the one matched document must
             // itself be unique among all open documents before it is used.
-            var titleMatchesAfterClose = 0;
+            var openTitleMatches = 0;
             foreach (var item in raw)
             {
                 var document = item as ModelDoc2;
-                if (document != null && String.Equals(document.GetTitle(), matchedTitle, StringComparison.OrdinalIgnoreCase)) titleMatchesAfterClose++;
+                if (document != null && String.Equals(document.GetTitle(), matchedTitle, StringComparison.OrdinalIgnoreCase)) openTitleMatches++;
             }
             // Two open documents can share a title while differing in path; closing by that title
             // could then hit the wrong one, so the command refuses instead.
-            if (titleMatchesAfterClose != 1)
+            if (openTitleMatches != 1)
             {
                 throw new InvalidOperationException("CloseDoc title is ambiguous for explicit task document: " + matchedTitle + ".");
             }

@@ -45,8 +45,8 @@ namespace CymeNia.SolidWorks.Tool
             else if (args.Contains("propertyNames")) names = args.Strings("propertyNames");
             else
             {
-                var one = args.String("property_name", args.String("propertyName", null));
-                names = String.IsNullOrWhiteSpace(one) ? PropertyNames(manager) : new[] { one };
+                var propertyName = args.String("property_name", args.String("propertyName", null));
+                names = String.IsNullOrWhiteSpace(propertyName) ? PropertyNames(manager) : new[] { propertyName };
             }
             var rows = names.Select(delegate(string name) { return ReadProperty(manager, configuration, name); }).ToList();
             return new

@@ -66,7 +66,7 @@ namespace CymeNia.SolidWorks.Tool
             // export API is used.
             if (part == null || doc.GetType() != (int)swDocumentTypes_e.swDocPART)
                 throw new InvalidOperationException("export-flat-pattern requires an active part document.");
-            var featureSupport = new List<string>();
+            var sheetMetalFeatures = new List<string>();
             // Collects features whose type name suggests sheet metal; without one, the export
             // would not produce a real flat pattern.
             for (var feature = doc.IFirstFeature(); feature != null; feature = feature.IGetNextFeature())
@@ -75,9 +75,9 @@ namespace CymeNia.SolidWorks.Tool
                 if (type.IndexOf("SheetMetal", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     type.IndexOf("FlatPattern", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     type.IndexOf("SMBaseFlange", StringComparison.OrdinalIgnoreCase) >= 0)
-                    featureSupport.Add((feature.Name ?? string.Empty) + "|" + type);
+                    sheetMetalFeatures.Add((feature.Name ?? string.Empty) + "|" + type);
             }
-            if (featureSupport.Count == 0)
+            if (sheetMetalFeatures.Count == 0)
                 throw new InvalidOperationException("Active part has no sheet-metal or flat-pattern feature; generic DXF export is not a flat pattern.");
             var sourcePath = doc.GetPathName();
             // ExportToDWG2 takes the source file path, so an unsaved part is saved to source_path
@@ -140,8 +140,8 @@ namespace CymeNia.SolidWorks.Tool
                 outputPath,
                 bytes = new FileInfo(outputPath).Length,
                 flatPatternExportData = exportData,
-                detectedFeatureCount = featureSupport.Count,
-                detectedFeatures = featureSupport,
+                detectedFeatureCount = sheetMetalFeatures.Count,
+                detectedFeatures = sheetMetalFeatures,
                 sourceDocumentSaved = true
             };
         }

@@ -20,16 +20,16 @@ namespace CymeNia.SolidWorks.Tool
             // Diameter defaults to 5 mm and must lie in (0, 1000].
             var diameter = Positive(args.Double("diameter_mm", args.Double("diameterMm", 5)), "diameter_mm", 1000);
             var direction = args.Boolean("direction", true);
-            var includes = new List<string>();
+            var featureNames = new List<string>();
             if (kind == "blind")
             {
                 var depth = RequiredPositive(args, "depth_mm", "depthMm", 5000);
-                includes.Add(CreateCircleCut(model, plane, x, y, diameter, depth, false, direction, name));
+                featureNames.Add(CreateCircleCut(model, plane, x, y, diameter, depth, false, direction, name));
             }
             else if (kind == "through")
             {
                 // The depth of 1 only fills the parameter; the cut is requested as through-all.
-                includes.Add(CreateCircleCut(model, plane, x, y, diameter, 1, true, direction, name));
+                featureNames.Add(CreateCircleCut(model, plane, x, y, diameter, 1, true, direction, name));
             }
             else if (kind == "counterbore")
             {
@@ -38,8 +38,8 @@ namespace CymeNia.SolidWorks.Tool
                 if (counterboreDiameter <= diameter) throw new ArgumentException("secondary_diameter_mm must exceed diameter_mm.");
                 // The through hole is cut first, then the wider blind counterbore on the same
                 // centre deepens its entry.
-                includes.Add(CreateCircleCut(model, plane, x, y, diameter, 1, true, direction, name + "_Through"));
-                includes.Add(CreateCircleCut(model, plane, x, y, counterboreDiameter, counterboreDepth, false, direction, name + "_Counterbore"));
+                featureNames.Add(CreateCircleCut(model, plane, x, y, diameter, 1, true, direction, name + "_Through"));
+                featureNames.Add(CreateCircleCut(model, plane, x, y, counterboreDiameter, counterboreDepth, false, direction, name + "_Counterbore"));
             }
             else if (kind == "countersink")
             {
@@ -50,7 +50,7 @@ namespace CymeNia.SolidWorks.Tool
                 // chamfer stays between 5 and 85 degrees.
                 if (angle < 10 || angle >= 170) throw new ArgumentOutOfRangeException("included_angle_deg");
                 // The through hole must exist before its entry edge can be found and chamfered.
-                includes.Add(CreateCircleCut(model, plane, x, y, diameter, 1, true, direction, name + "_Through"));
+                featureNames.Add(CreateCircleCut(model, plane, x, y, diameter, 1, true, direction, name + "_Through"));
                 var target = FindEntryEdge(model, plane, x, y, diameter / 2);
                 model.ClearSelection2(true);
                 // Selection uses the entity interface; a null or failed selection stops before the
@@ -69,7 +69,7 @@ namespace CymeNia.SolidWorks.Tool
                 );
                 if (chamfer == null) throw new InvalidOperationException("Countersink chamfer creation failed.");
                 chamfer.Name = name + "_Countersink";
-                includes.Add(chamfer.Name);
+                featureNames.Add(chamfer.Name);
             }
             else if (kind == "semicircular_slot")
             {
@@ -82,7 +82,7 @@ namespace CymeNia.SolidWorks.Tool
                 // flag repeats this test.
                 var throughAll = !args.Contains("depth_mm") && !args.Contains("depthMm");
                 var depth = throughAll ? 1 : RequiredPositive(args, "depth_mm", "depthMm", 5000);
-                includes.Add(CreateSlotCut(model, plane, x, y, endX, endY, diameter, depth, throughAll, direction, name));
+                featureNames.Add(CreateSlotCut(model, plane, x, y, endX, endY, diameter, depth, throughAll, direction, name));
             }
             else throw new NotSupportedException("feature_kind must be blind, through, counterbore, countersink, or semicircular_slot.");
             // One rebuild covers every cut and chamfer added for this call.
@@ -98,7 +98,7 @@ namespace CymeNia.SolidWorks.Tool
                     center_mm = new[] { x, y },
                     diameter_mm = diameter,
                     plane_name = plane,
-                    feature_names = includes,
+                    feature_names = featureNames,
                     through = kind == "through" || kind == "counterbore" || kind == "countersink" || (kind == "semicircular_slot" && !args.Contains("depth_mm") && !args.Contains("depthMm"))
                 },
                 document = DocumentCommands.Summary(model)
@@ -157,12 +157,12 @@ namespace CymeNia.SolidWorks.Tool
                 // Each position gets its own case-insensitive copy of the arguments. The position
                 // list is removed and the centre and name are replaced, then a full hole feature,
                 // with its own rebuild, is created.
-                var values2 = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                foreach (var pair in args.CopyValues()) values2[pair.Key] = pair.Value;
-                values2.Remove("positions_mm"); values2.Remove("positionsMm");
+                var holeValues = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                foreach (var pair in args.CopyValues()) holeValues[pair.Key] = pair.Value;
+                holeValues.Remove("positions_mm"); holeValues.Remove("positionsMm");
                 // Feature names are numbered from 1, for example CSharp_Hole_Pattern_1.
-                values2["center_x_mm"] = positions[index][0]; values2["center_y_mm"] = positions[index][1]; values2["feature_name"] = baseName + "_" + (index + 1);
-                results.Add(CreateHoleFeature(session, new Arguments(values2)));
+                holeValues["center_x_mm"] = positions[index][0]; holeValues["center_y_mm"] = positions[index][1]; holeValues["feature_name"] = baseName + "_" + (index + 1);
+                results.Add(CreateHoleFeature(session, new Arguments(holeValues)));
             }
             return new { command = "create-hole-pattern", success = true, count = results.Count, positions_mm = positions, features = results };
         }

@@ -284,12 +284,12 @@ namespace CymeNia.SolidWorks.Tool
         private static string[] PlaneAliases(string plane)
         {
             // Null maps to the front plane; any unrecognized text also falls through to front.
-            var normalized = plane == null ? "front" : plane;
-            var tool = normalized.Trim().ToLowerInvariant();
+            var name = plane == null ? "front" : plane;
+            var lowered = name.Trim().ToLowerInvariant();
             // The English check is lowercased and matches substrings, so "Top", "top plane" and
             // "top_offset" all resolve to the top plane.
-            if (tool.Contains("top") || normalized.Contains("上视") || normalized.Contains("上基准")) return new[] { "Top Plane", "上视基准面", "上基准面" };
-            if (tool.Contains("right") || normalized.Contains("右视") || normalized.Contains("右基准")) return new[] { "Right Plane", "右视基准面", "右基准面" };
+            if (lowered.Contains("top") || name.Contains("上视") || name.Contains("上基准")) return new[] { "Top Plane", "上视基准面", "上基准面" };
+            if (lowered.Contains("right") || name.Contains("右视") || name.Contains("右基准")) return new[] { "Right Plane", "右视基准面", "右基准面" };
             return new[] { "Front Plane", "前视基准面", "前基准面" };
         }
     }

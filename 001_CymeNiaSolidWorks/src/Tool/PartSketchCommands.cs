@@ -50,15 +50,15 @@ namespace CymeNia.SolidWorks.Tool
             var indexes = SegmentIndexes(args);
             DisplayDimension created = null;
             var app = session.Application;
-            const int dimensionPlacementPreference = 10;
-            var originalPlacementPreference = app.GetUserPreferenceToggle(dimensionPlacementPreference);
+            const int inputDimensionValuePreference = 10;
+            var originalInputDimensionValue = app.GetUserPreferenceToggle(inputDimensionValuePreference);
             try
             {
                 // Disable the dimension-value prompt and restore the original state afterwards.
-                app.SetUserPreferenceToggle(dimensionPlacementPreference, false);
+                app.SetUserPreferenceToggle(inputDimensionValuePreference, false);
                 // The toggle is read back because a set that does not take effect would leave the
                 // value prompt open and stall the call, so the call stops here instead.
-                if (app.GetUserPreferenceToggle(dimensionPlacementPreference))
+                if (app.GetUserPreferenceToggle(inputDimensionValuePreference))
                     throw new InvalidOperationException("SolidWorks dimension-input preference could not be disabled.");
                 EditSketch(model, sketch, (active, segments) =>
                 {
@@ -77,8 +77,8 @@ namespace CymeNia.SolidWorks.Tool
                 // Restoring in finally puts the user's setting back even when selection or
                 // AddDimension2 throws; a failed restore is reported rather than left silent, and
                 // such an exception replaces any one already thrown from the try block.
-                app.SetUserPreferenceToggle(dimensionPlacementPreference, originalPlacementPreference);
-                if (app.GetUserPreferenceToggle(dimensionPlacementPreference) != originalPlacementPreference)
+                app.SetUserPreferenceToggle(inputDimensionValuePreference, originalInputDimensionValue);
+                if (app.GetUserPreferenceToggle(inputDimensionValuePreference) != originalInputDimensionValue)
                     throw new InvalidOperationException("SolidWorks dimension-input preference was not restored.");
             }
             // Display dimensions are counted on the sketch feature after leaving edit mode, and a
@@ -118,7 +118,7 @@ namespace CymeNia.SolidWorks.Tool
 
         private static int SelectSegments(IList<int> indexes, object[] segments)
         {
-            var first = 0;
+            var selectedCount = 0;
             foreach (var index in indexes)
             {
                 if (index < 0 || index >= segments.Length)
@@ -126,10 +126,10 @@ namespace CymeNia.SolidWorks.Tool
                 var segment = segments[index] as SketchSegment;
                 // Only the first segment replaces the selection; each later one appends, so
                 // relations and dimensions see the whole chosen set in argument order.
-                if (segment == null || !segment.Select3(first++ > 0, 0, null))
+                if (segment == null || !segment.Select3(selectedCount++ > 0, 0, null))
                     throw new InvalidOperationException("Sketch segment selection failed at index " + index + ".");
             }
-            return first;
+            return selectedCount;
         }
         private static IList<int> SegmentIndexes(Arguments args)
         {

@@ -174,7 +174,7 @@ namespace CymeNia.SolidWorks.Tool
             // file name shows up among the outputs.
             var nativeComplete = nativeError == null && statusCodes.Count > 0 && statusCodes.All(code => code == 0) && outputs.Count > 0 && missing.Count == 0;
             var usedFallback = false;
-            string fallbackReason = null;
+            string manifestPath = null;
             string stage;
             string failureCode;
             if (nativeComplete)
@@ -185,9 +185,8 @@ namespace CymeNia.SolidWorks.Tool
             else if (fallback == "stage_dependencies")
             {
                 // Staging reuses the pre-run snapshot, so files that native Pack and Go already
-                // wrote are reported along with the copies. The out parameter receives the
-                // manifest path, not a reason text.
-                outputs = StageDependencies(source, dependencies, outputDir, flatten, overwrite, before, out fallbackReason);
+                // wrote are reported along with the copies.
+                outputs = StageDependencies(source, dependencies, outputDir, flatten, overwrite, before, out manifestPath);
                 usedFallback = true;
                 missing = MissingByFileName(required, outputs);
                 // Even after staging, a package with no outputs or with a missing file name fails
@@ -227,7 +226,7 @@ namespace CymeNia.SolidWorks.Tool
                 missingByFileName = missing,
                 fallbackPolicy = fallback,
                 staged = usedFallback,
-                fallbackReason,
+                fallbackReason = manifestPath,
                 options = new { includeDrawings, includeSimulation, includeToolbox, includeSuppressed, flatten },
                 document = DocumentCommands.Summary(model),
             };
@@ -346,7 +345,7 @@ namespace CymeNia.SolidWorks.Tool
                 }
                 foreach (var name in names)
                 {
-                    var status = manager.Get5(name, false, out var value, out var resolved, out var cached);
+                    var status = manager.Get5(name, false, out var value, out var resolved, out var wasResolved);
                     // The first property name that is present in any form wins, even if its value
                     // is empty. The resolved text is preferred over the raw expression.
                     if (status != (int)swCustomInfoGetResult_e.swCustomInfoGetResult_NotPresent)
