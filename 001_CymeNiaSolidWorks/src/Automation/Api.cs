@@ -25,8 +25,8 @@ namespace CymeNia.SolidWorks.Automation
         /// The installation's ProgId is read without a null check. If the year matches nothing, the
         /// lookup's own behaviour decides the outcome.
         /// </summary>
-        public static SolidWorksSession ConnectVersion(int year,bool visible=true,bool closeOwnedDocuments=false,int mutexTimeoutSeconds=120,bool quitOwnedApplicationOnDispose=false){SolidWorksInstallation i=FindInstallation(year);return Connect(visible,closeOwnedDocuments,mutexTimeoutSeconds,quitOwnedApplicationOnDispose,i.ProgId);}
-        public static SolidWorksSession ConnectRelease(string releaseName,bool visible=true,bool closeOwnedDocuments=false,int mutexTimeoutSeconds=120,bool quitOwnedApplicationOnDispose=false){SolidWorksInstallation i=FindInstallation(releaseName);return Connect(visible,closeOwnedDocuments,mutexTimeoutSeconds,quitOwnedApplicationOnDispose,i.ProgId);}
+        public static SolidWorksSession ConnectVersion(int year,bool visible=true,bool closeOwnedDocuments=false,int mutexTimeoutSeconds=120,bool quitOwnedApplicationOnDispose=false){return Connect(visible,closeOwnedDocuments,mutexTimeoutSeconds,quitOwnedApplicationOnDispose,FindInstallation(year).ProgId);}
+        public static SolidWorksSession ConnectRelease(string releaseName,bool visible=true,bool closeOwnedDocuments=false,int mutexTimeoutSeconds=120,bool quitOwnedApplicationOnDispose=false){return Connect(visible,closeOwnedDocuments,mutexTimeoutSeconds,quitOwnedApplicationOnDispose,FindInstallation(releaseName).ProgId);}
         public static SolidWorksConnectionInfo InspectConnection(SolidWorksSession session) { return SolidWorksInstallationCatalog.Inspect(session); }
         public static object HealthCheck(SolidWorksSession session) {return DocumentCommands.HealthCheck(session.Inner);}
         public static object ProbeCapabilities(SolidWorksSession session) {return DocumentCommands.ProbeCapabilities(session.Inner);}

@@ -67,7 +67,7 @@ namespace CymeNia.SolidWorks.Automation
                     // application, so an instance that was already running is never exited. It
                     // runs after inner.Dispose, so owned documents are handled before the
                     // application goes away.
-                    if (quitOwnedApplicationOnDispose && inner.OwnsApplication) ((ISldWorks)inner.Application).ExitApp();
+                    if (quitOwnedApplicationOnDispose && inner.OwnsApplication) inner.Application.ExitApp();
                 }
                 finally { gate.Dispose(); }
             }

@@ -180,7 +180,7 @@ namespace CymeNia.SolidWorks.Tool
             var matches = new List<Feature>();
             // Each top-level feature and its nested sub-features are searched, so a sub-feature
             // can be picked by name.
-            for (Feature feature = model.IFirstFeature() as Feature; feature != null; feature = feature.IGetNextFeature() as Feature) CollectFeatureMatches(feature, requestedName, matches);
+            for (Feature feature = model.IFirstFeature(); feature != null; feature = feature.IGetNextFeature()) CollectFeatureMatches(feature, requestedName, matches);
             // Both zero matches and duplicate names throw. The match is case-insensitive, so
             // "Boss1" and "boss1" count as a duplicate.
             if (matches.Count != 1) throw new InvalidOperationException(string.Format("Feature name must resolve uniquely: {0}; matches={1}.", requestedName, matches.Count));
@@ -190,7 +190,7 @@ namespace CymeNia.SolidWorks.Tool
         private static void CollectFeatureMatches(Feature feature, string requestedName, ICollection<Feature> matches)
         {
             if (string.Equals(feature.Name, requestedName, StringComparison.OrdinalIgnoreCase)) matches.Add(feature);
-            for (Feature sub = feature.IGetFirstSubFeature() as Feature; sub != null; sub = sub.IGetNextSubFeature() as Feature) CollectFeatureMatches(sub, requestedName, matches);
+            for (Feature sub = feature.IGetFirstSubFeature(); sub != null; sub = sub.IGetNextSubFeature()) CollectFeatureMatches(sub, requestedName, matches);
         }
 
         private static double[] ToDoubles(object value)

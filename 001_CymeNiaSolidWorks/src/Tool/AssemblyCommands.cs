@@ -183,7 +183,7 @@ namespace CymeNia.SolidWorks.Tool
             var assembly = RequireAssembly(model);
             bool topLevelOnly = args.Boolean("top_level_only", args.Boolean("topLevelOnly", true));
             // top_level_only defaults to true. Set it to false to list nested components as well.
-            var components = Components(assembly, topLevelOnly).Select(Summary).Cast<object>().ToList();
+            var components = Components(assembly, topLevelOnly).Select(Summary).ToList();
             return new { action = "list-components", topLevelOnly, count = components.Count, components };
         }
 
@@ -310,7 +310,7 @@ namespace CymeNia.SolidWorks.Tool
         public static Component2 FindComponent(AssemblyDoc assembly, string keyword)
         {
             var components = (assembly.GetComponents(true) as object[] ?? new object[0])
-                .Cast<object>().Select(value => value as Component2).Where(component => component != null
+                .Select(value => value as Component2).Where(component => component != null
                 && component.Name2.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             // The keyword is a case-insensitive substring of Name2 across all components at every
             // depth. Zero matches and several matches both throw an error, so the keyword has to
@@ -369,8 +369,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             // Plane names are tried in order, starting with the requested name. A user-defined
             // name that fits no family is tried on its own.
-            var aliases = PlaneAliases(requestedName);
-            foreach (string name in aliases)
+            foreach (string name in PlaneAliases(requestedName))
             {
                 var feature = component.FeatureByName(name);
                 if (feature != null)

@@ -259,14 +259,12 @@ namespace CymeNia.SolidWorks.Tool
                         // same steps are not taken for the non-native branch.
                         session.ActivateDocument(document);
                         document.ClearSelection2(true);
-                        var extension2 = (IModelDocExtension)document.Extension;
-                        saved = extension2.SaveAs(target, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings);
+                        saved = document.Extension.SaveAs(target, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings);
                     }
                 }
                 else
                 {
-                    var extension2 = (IModelDocExtension)document.Extension;
-                    saved = extension2.SaveAs(target, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings);
+                    saved = document.Extension.SaveAs(target, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings);
                 }
             }
             // A true return with a nonzero error count still counts as failure; warnings alone do

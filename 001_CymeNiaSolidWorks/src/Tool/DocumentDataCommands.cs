@@ -80,7 +80,7 @@ namespace CymeNia.SolidWorks.Tool
             // Readback covers the configurations the write targets: every one for all, the given
             // names for specific, and only the active one for current.
             var verificationNames = mode == "all" ? ConfigurationNames(model)
-                : (mode == "specific" ? requestedNames : (IList<string>)new[] { ActiveConfigurationName(model) });
+                : (mode == "specific" ? requestedNames : new[] { ActiveConfigurationName(model) });
             var before = ReadValues(dimension, verificationNames);
             // The API receives the name array only in specific mode; other modes pass null.
             object configurationNamesForApi = mode == "specific" ? requestedNames.ToArray() : null;

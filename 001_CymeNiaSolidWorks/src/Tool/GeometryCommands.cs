@@ -275,16 +275,15 @@ namespace CymeNia.SolidWorks.Tool
                 : new List<CircleSignature>();
 
             SelectEdges(model, selectedEdges);
-            // The returned object is cast to Feature below. A null or non-Feature result is
-            // treated as failure. As with the chamfer, tangent edges are not propagated while
-            // unselected circles are preserved.
-            var filletObject = model.FeatureManager.FeatureFillet(
+            // The returned object is cast to Feature. A null or non-Feature result is treated as
+            // failure. As with the chamfer, tangent edges are not propagated while unselected
+            // circles are preserved.
+            var fillet = model.FeatureManager.FeatureFillet(
                 (preserveUnselectedCircle ? 0 : (int)swFeatureFilletOptions_e.swFeatureFilletPropagate) |
                 (int)(swFeatureFilletOptions_e.swFeatureFilletUniformRadius |
                     swFeatureFilletOptions_e.swFeatureFilletAttachEdges |
                     swFeatureFilletOptions_e.swFeatureFilletKeepFeatures),
-                PartGeometry.Mm(radiusMm), 0, 0, null, null, null);
-            var fillet = filletObject as Feature;
+                PartGeometry.Mm(radiusMm), 0, 0, null, null, null) as Feature;
             if (fillet == null)
                 throw new InvalidOperationException("Extreme-face perimeter fillet creation failed.");
             if (!string.IsNullOrWhiteSpace(featureName))
@@ -333,8 +332,8 @@ namespace CymeNia.SolidWorks.Tool
                 side,
                 curveType,
                 faceAreasMm2 = selectedFaces.Select(value => value.AreaMm2).ToArray(),
-                edgeQuery = queryResult == null ? (object)null : queryResult.ToResult(),
-                circleEdgeQuery = circleQueryResult == null ? (object)null : circleQueryResult.ToResult(),
+                edgeQuery = queryResult == null ? null : queryResult.ToResult(),
+                circleEdgeQuery = circleQueryResult == null ? null : circleQueryResult.ToResult(),
                 selectedEdgeCount = selectedEdges.Count,
                 radiusMm,
                 featureName = fillet.Name,

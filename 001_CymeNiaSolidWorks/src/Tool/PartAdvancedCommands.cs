@@ -315,7 +315,7 @@ namespace CymeNia.SolidWorks.Tool
         private static HashSet<string> FeatureKeys(ModelDoc2 model)
         {
             HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            for (Feature feature = model.IFirstFeature() as Feature; feature != null; feature = feature.IGetNextFeature() as Feature)
+            for (Feature feature = model.IFirstFeature(); feature != null; feature = feature.IGetNextFeature())
             {
                 keys.Add(FeatureKey(feature));
             }
@@ -329,7 +329,7 @@ namespace CymeNia.SolidWorks.Tool
         private static Feature FindNewFeature(ModelDoc2 model, HashSet<string> before, string typeFragment)
         {
             List<Feature> candidates = new List<Feature>();
-            for (Feature feature = model.IFirstFeature() as Feature; feature != null; feature = feature.IGetNextFeature() as Feature)
+            for (Feature feature = model.IFirstFeature(); feature != null; feature = feature.IGetNextFeature())
             {
                 if (before.Contains(FeatureKey(feature)))
                 {

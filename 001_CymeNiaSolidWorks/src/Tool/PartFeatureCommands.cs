@@ -63,7 +63,7 @@ namespace CymeNia.SolidWorks.Tool
                 else if (featureType == "revolve-boss" || featureType == "revolve-cut")
                 {
                     var cut = featureType == "revolve-cut";
-                    created = ((IFeatureManager)model.FeatureManager).FeatureRevolve2(
+                    created = model.FeatureManager.FeatureRevolve2(
                         true, true, false, cut, args.Boolean("reverse_direction", args.Boolean("reverseDirection", false)),
                         false, (int)swEndConditions_e.swEndCondBlind, 0, angle, 0.0,
                         false, false, 0.0, 0.0, (int)swThinWallType_e.swThinWallOneDirection, 0.0, 0.0,
@@ -126,7 +126,7 @@ namespace CymeNia.SolidWorks.Tool
         /// </summary>
         private static Feature CreateBoss(ModelDoc2 model, double depth, bool direction, bool merge, double startOffset, bool flipStartOffset)
         {
-            return ((IFeatureManager)model.FeatureManager).FeatureExtrusion3(
+            return model.FeatureManager.FeatureExtrusion3(
                 true, false, direction,
                 (int)swEndConditions_e.swEndCondBlind, 0, depth, 0.0,
                 false, false, false, false, 0.0, 0.0,
@@ -140,7 +140,7 @@ namespace CymeNia.SolidWorks.Tool
         /// </summary>
         private static Feature CreateMidplaneBoss(ModelDoc2 model, double totalDepth)
         {
-            return ((IFeatureManager)model.FeatureManager).FeatureExtrusion3(
+            return model.FeatureManager.FeatureExtrusion3(
                 true, false, true,
                 (int)swEndConditions_e.swEndCondMidPlane, 0, totalDepth, 0.0,
                 false, false, false, false, 0.0, 0.0,

@@ -41,8 +41,7 @@ namespace CymeNia.SolidWorks.Tool
             model.SketchManager.InsertSketch(true);
             // The corner is half the size away from the center, e.g. center 0 and width 0.04 give
             // a corner at x 0.02.
-            var result = model.SketchManager.CreateCenterRectangle(centerX, centerY, 0, centerX + width / 2, centerY + height / 2, 0);
-            var segments = result as object[];
+            var segments = model.SketchManager.CreateCenterRectangle(centerX, centerY, 0, centerX + width / 2, centerY + height / 2, 0) as object[];
             // Only the first returned segment is kept and selected as the representative of the
             // rectangle.
             var rectangle = segments != null && segments.Length > 0 ? segments[0] as SketchSegment : null;
@@ -56,8 +55,7 @@ namespace CymeNia.SolidWorks.Tool
         public static SketchSegment CreateCircleSketch(ModelDoc2 model, double centerX, double centerY, double radius)
         {
             model.SketchManager.InsertSketch(true);
-            var result = model.SketchManager.CreateCircleByRadius(centerX, centerY, 0, radius);
-            var circle = result as SketchSegment;
+            var circle = model.SketchManager.CreateCircleByRadius(centerX, centerY, 0, radius);
             if (circle == null) throw new InvalidOperationException("Circle sketch creation failed.");
 
             model.SketchManager.InsertSketch(true);
@@ -67,7 +65,7 @@ namespace CymeNia.SolidWorks.Tool
 
         public static Feature ExtrudeBoss(ModelDoc2 model, double depth, bool direction)
         {
-            var feature = ((IFeatureManager)model.FeatureManager).FeatureExtrusion3(
+            var feature = model.FeatureManager.FeatureExtrusion3(
                 true, false, direction,
                 (int)swEndConditions_e.swEndCondBlind, 0,
                 depth, 0.0,
@@ -85,7 +83,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             // Depth is ignored by the through-all end condition but still passed.
             var endCondition = throughAll ? (int)swEndConditions_e.swEndCondThroughAll : (int)swEndConditions_e.swEndCondBlind;
-            var feature = ((IFeatureManager)model.FeatureManager).FeatureCut4(
+            var feature = model.FeatureManager.FeatureCut4(
                 true, false, direction,
                 endCondition, 0,
                 depth, 0.0,
@@ -111,7 +109,7 @@ namespace CymeNia.SolidWorks.Tool
             // Negative offsets use the flip flag with the absolute distance, e.g. -0.005 becomes
             // 0.005 flipped.
             if (offset < 0) flags |= (int)swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_OptionFlip;
-            var feature = ((IFeatureManager)model.FeatureManager).InsertRefPlane(
+            var feature = model.FeatureManager.InsertRefPlane(
                 flags, Math.Abs(offset),
                 0, 0.0,
                 0, 0.0) as Feature;
@@ -236,7 +234,7 @@ namespace CymeNia.SolidWorks.Tool
             var entity = edge as IEntity;
             // Selection replaces any prior one so the chamfer applies only to this edge.
             if (entity == null || !entity.Select4(false, null)) throw new InvalidOperationException("Edge selection failed for chamfer.");
-            var feature = ((IFeatureManager)model.FeatureManager).InsertFeatureChamfer(
+            var feature = model.FeatureManager.InsertFeatureChamfer(
                 (int)swFeatureChamferOption_e.swFeatureChamferTangentPropagation, (int)swChamferType_e.swChamferAngleDistance, distance, Math.PI / 4, 0, 0, 0, 0);
             if (feature == null) throw new InvalidOperationException("Chamfer creation failed.");
             feature.Name = name;

@@ -97,7 +97,7 @@ namespace CymeNia.SolidWorks.Tool
             if (!sketchFeature.Select2(false, 0))
                 throw new InvalidOperationException("Sketch feature selection failed: " + sketchFeature.Name);
             model.EditSketch();
-            var active = model.SketchManager.ActiveSketch as Sketch;
+            var active = model.SketchManager.ActiveSketch;
             if (active == null) throw new InvalidOperationException("SolidWorks did not enter sketch edit mode.");
             try
             {

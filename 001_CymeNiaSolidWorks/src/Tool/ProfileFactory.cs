@@ -151,9 +151,9 @@ namespace CymeNia.SolidWorks.Tool {
         /// </summary>
         private static HashSet<string> FeatureKeys(global::SolidWorks.Interop.sldworks.ModelDoc2 model) {
             var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            for (var feature = model.IFirstFeature() as global::SolidWorks.Interop.sldworks.Feature;
+            for (var feature = model.IFirstFeature();
                 feature != null;
-                feature = feature.IGetNextFeature() as global::SolidWorks.Interop.sldworks.Feature) {
+                feature = feature.IGetNextFeature()) {
                 result.Add((feature.Name ?? string.Empty) + "|" + (feature.GetTypeName2() ?? string.Empty));
             }
             return result;
@@ -165,9 +165,9 @@ namespace CymeNia.SolidWorks.Tool {
         /// </summary>
         private static global::SolidWorks.Interop.sldworks.Feature FindNewSketchFeature(global::SolidWorks.Interop.sldworks.ModelDoc2 model, HashSet<string> before) {
             var added = new List<global::SolidWorks.Interop.sldworks.Feature>();
-            for (var feature = model.IFirstFeature() as global::SolidWorks.Interop.sldworks.Feature;
+            for (var feature = model.IFirstFeature();
                 feature != null;
-                feature = feature.IGetNextFeature() as global::SolidWorks.Interop.sldworks.Feature) {
+                feature = feature.IGetNextFeature()) {
                 string key = (feature.Name ?? string.Empty) + "|" + (feature.GetTypeName2() ?? string.Empty);
                 if (!before.Contains(key) && string.Equals(feature.GetTypeName2(), "ProfileFeature", StringComparison.OrdinalIgnoreCase)) {
                     added.Add(feature);
@@ -225,19 +225,18 @@ namespace CymeNia.SolidWorks.Tool {
             if (type == "rounded-tab") {
                 double width = PositiveMm(args, "width_mm", "widthMm", 36);
                 double height = PositiveMm(args, "height_mm", "heightMm", 42);
-                double radius0 = width / 2.0;
+                double radius = width / 2.0;
                 // Height must exceed the cap radius (half the width) or the straight walls would
                 // have zero or negative length.
-                if (height <= radius0) throw new ArgumentException("rounded-tab height_mm must exceed half of width_mm.");
+                if (height <= radius) throw new ArgumentException("rounded-tab height_mm must exceed half of width_mm.");
                 double y0 = Mm(args.Double("base_y_mm", args.Double("baseYMm",
                     args.Double("center_y_mm", args.Double("centerYMm", 0)))));
                 string side = args.String("cap_side", args.String("capSide", "positive")).Trim().ToLowerInvariant();
                 if (side != "positive" && side != "negative") throw new ArgumentException("rounded-tab cap_side must be positive or negative.");
                 double direction = side == "positive" ? 1.0 : -1.0;
-                double radius = width / 2.0;
                 // Arc centre sits height - radius from the base on the chosen side; 36 by 42 mm
                 // gives a centre 24 mm above the base.
-                double sy = y0 + direction * (height - radius0);
+                double sy = y0 + direction * (height - radius);
                 double left = cx - radius, right = cx + radius;
                 var bottom = model.SketchManager.CreateLine(left, y0, 0, right, y0, 0);
                 var wall = model.SketchManager.CreateLine(right, y0, 0, right, sy, 0);

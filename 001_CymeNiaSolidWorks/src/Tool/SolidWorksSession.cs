@@ -320,7 +320,7 @@ namespace CymeNia.SolidWorks.Tool
             int errors = 0;
             // Mesh files are loaded with an empty import-data wrapper instead of the data object
             // used for neutral formats.
-            ModelDoc2 model = application.LoadFile4(path, "r", new DispatchWrapper(null), ref errors) as ModelDoc2;
+            ModelDoc2 model = application.LoadFile4(path, "r", new DispatchWrapper(null), ref errors);
             if (model == null || errors != 0)
             {
                 throw new InvalidOperationException("LoadFile4 could not import " + path + "; errors=" + errors + ".");
@@ -518,8 +518,7 @@ namespace CymeNia.SolidWorks.Tool
             // failure message.
             for (int attempt = 0; attempt < 20; attempt++)
             {
-                object value = application.GetDocuments();
-                object[] documents = value as object[] ?? new object[0];
+                object[] documents = application.GetDocuments() as object[] ?? new object[0];
                 bool stillOpen = false;
                 foreach (object item in documents)
                 {

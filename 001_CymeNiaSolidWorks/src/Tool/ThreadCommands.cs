@@ -64,13 +64,13 @@ namespace CymeNia.SolidWorks.Tool
             PartGeometry.SelectPlane(model, face.BasePlane);
             PartGeometry.CreateRectangleSketch(model, 0.0, 0.0, PartGeometry.Mm(length), PartGeometry.Mm(width));
             Feature baseProfile = PartGeometry.ExtrudeBoss(model, PartGeometry.Mm(thickness), false);
-            ((IFeature)baseProfile).Name = "Boss_Thread_Test_Block";
+            baseProfile.Name = "Boss_Thread_Test_Block";
 
             Feature startPlane = PartGeometry.CreateOffsetPlane(model, face.BasePlane, PartGeometry.Mm(thickness), "Plane_Thread_Hole_Start");
             PartGeometry.CreateCircleSketch(model, PartGeometry.Mm(holeX), PartGeometry.Mm(holeY), PartGeometry.Mm(tapDrill / 2.0));
             // A through cut is given 2 mm beyond the thickness.
             Feature drill = PartGeometry.Cut(model, PartGeometry.Mm(through ? thickness + 2.0 : pilotDepth), through, false, 0.0, false);
-            ((IFeature)drill).Name = "Cut_" + spec.Label.Replace(".", "_") + "_Tap_Drill";
+            drill.Name = "Cut_" + spec.Label.Replace(".", "_") + "_Tap_Drill";
 
             // Rebuild and require a single solid before the edge search, because the mouth edge
             // lookup assumes the drilled hole exists.
