@@ -404,7 +404,7 @@ namespace CymeNia.SolidWorks.Tool
             var modelRoot = component.GetModelDoc2() as ModelDoc2;
             var partDoc = modelRoot as PartDoc;
             if (partDoc == null) throw new InvalidOperationException("Component is not a resolved part: " + component.Name2);
-            var bodies = partDoc.GetBodies2(0, false) as object[] ?? new object[0];
+            var bodies = partDoc.GetBodies2((int)swBodyType_e.swSolidBody, false) as object[] ?? new object[0];
             Face2 best = null;
             double bestArea = -1;
             foreach (var body in bodies.Select(value => value as Body2).Where(value => value != null))

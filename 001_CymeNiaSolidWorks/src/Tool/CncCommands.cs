@@ -381,7 +381,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             SelectEdges(model, edges);
             // Equal-distance chamfer at 45 degrees, with the distance in model units.
-            Feature f = model.FeatureManager.InsertFeatureChamfer(4, 1, Mm(distanceMm), 45 * Math.PI / 180.0, 0, 0, 0, 0);
+            Feature f = model.FeatureManager.InsertFeatureChamfer((int)swFeatureChamferOption_e.swFeatureChamferKeepFeature, (int)swChamferType_e.swChamferAngleDistance, Mm(distanceMm), 45 * Math.PI / 180.0, 0, 0, 0, 0);
             if (f == null) throw new InvalidOperationException("Chamfer failed: " + name);
             f.Name = name; model.ClearSelection2(true); RequireOneBody(model, name);
         }

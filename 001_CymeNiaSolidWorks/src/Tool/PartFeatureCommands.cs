@@ -65,7 +65,7 @@ namespace CymeNia.SolidWorks.Tool
                     var cut = featureType == "revolve-cut";
                     created = model.FeatureManager.FeatureRevolve2(
                         true, true, false, cut, args.Boolean("reverse_direction", args.Boolean("reverseDirection", false)),
-                        false, (int)swEndConditions_e.swEndCondBlind, 0, angle, 0.0,
+                        false, (int)swEndConditions_e.swEndCondBlind, (int)swEndConditions_e.swEndCondBlind, angle, 0.0,
                         false, false, 0.0, 0.0, (int)swThinWallType_e.swThinWallOneDirection, 0.0, 0.0,
                         args.Boolean("merge", true), false, true);
                 }
@@ -128,7 +128,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             return model.FeatureManager.FeatureExtrusion3(
                 true, false, direction,
-                (int)swEndConditions_e.swEndCondBlind, 0, depth, 0.0,
+                (int)swEndConditions_e.swEndCondBlind, (int)swEndConditions_e.swEndCondBlind, depth, 0.0,
                 false, false, false, false, 0.0, 0.0,
                 false, false, false, false, merge, false, true,
                 startOffset > 0 ? (int)swStartConditions_e.swStartOffset : (int)swStartConditions_e.swStartSketchPlane,
@@ -142,7 +142,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             return model.FeatureManager.FeatureExtrusion3(
                 true, false, true,
-                (int)swEndConditions_e.swEndCondMidPlane, 0, totalDepth, 0.0,
+                (int)swEndConditions_e.swEndCondMidPlane, (int)swEndConditions_e.swEndCondBlind, totalDepth, 0.0,
                 false, false, false, false, 0.0, 0.0,
                 false, false, false, false, true, false, true,
                 (int)swStartConditions_e.swStartSketchPlane, 0.0, false);

@@ -67,7 +67,7 @@ namespace CymeNia.SolidWorks.Tool
         {
             var feature = model.FeatureManager.FeatureExtrusion3(
                 true, false, direction,
-                (int)swEndConditions_e.swEndCondBlind, 0,
+                (int)swEndConditions_e.swEndCondBlind, (int)swEndConditions_e.swEndCondBlind,
                 depth, 0.0,
                 false, false, false, false,
                 0.0, 0.0,
@@ -85,7 +85,7 @@ namespace CymeNia.SolidWorks.Tool
             var endCondition = throughAll ? (int)swEndConditions_e.swEndCondThroughAll : (int)swEndConditions_e.swEndCondBlind;
             var feature = model.FeatureManager.FeatureCut4(
                 true, false, direction,
-                endCondition, 0,
+                endCondition, (int)swEndConditions_e.swEndCondBlind,
                 depth, 0.0,
                 false, false, false, false,
                 0.0, 0.0, false, false, false, false,

@@ -218,7 +218,7 @@ namespace CymeNia.SolidWorks.Tool {
                 // length and width are already in metres here, so half is too.
                 double half = (length - width) / 2.0;
                 double dx = Math.Cos(angle) * half, dy = Math.Sin(angle) * half;
-                var slot = model.SketchManager.CreateSketchSlot(0, 0, width, cx - dx, cy - dy, 0, cx + dx, cy + dy, 0, 0, 0, 0, 1, false);
+                var slot = model.SketchManager.CreateSketchSlot((int)global::SolidWorks.Interop.swconst.swSketchSlotCreationTypes_e.swSketchSlotCreationTypes_line, (int)global::SolidWorks.Interop.swconst.swSketchSlotLengthType_e.swSketchSlotLengthType_CenterCenter, width, cx - dx, cy - dy, 0, cx + dx, cy + dy, 0, 0, 0, 0, 1, false);
                 if (slot == null) return null;
                 return FirstActiveSegment(model);
             }

@@ -159,7 +159,7 @@ namespace CymeNia.SolidWorks.Tool
                 throw new FileNotFoundException("SolidWorks template was not found.", template);
             }
 
-            ModelDoc2 model = application.NewDocument(template, 0, 0, 0) as ModelDoc2;
+            ModelDoc2 model = application.NewDocument(template, (int)swDwgPaperSizes_e.swDwgPaperAsize, 0, 0) as ModelDoc2;
             if (model == null)
             {
                 throw new InvalidOperationException("SolidWorks failed to create a document.");

@@ -19,9 +19,8 @@ namespace CymeNia.SolidWorks.Tool
         public static object ExportAssemblyBom(SolidWorksSession session, Arguments args)
         {
             var model = session.ActiveDocumentRequired();
-            // The value 2 is the assembly document type, so both the interface cast and the
-            // reported type must agree.
-            if (!(model is AssemblyDoc assembly) || model.GetType() != 2)
+            // Both the interface cast and the reported document type must agree.
+            if (!(model is AssemblyDoc assembly) || model.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY)
             {
                 throw new InvalidOperationException("Assembly BOM CSV requires an active assembly.");
             }
