@@ -224,8 +224,8 @@ namespace CymeNia.SolidWorks.Tool
         /// </summary>
         private static Feature CreatePrincipalAxis(ModelDoc2 model, int axis)
         {
-            string first = axis == 0 ? "front" : "front";
-            string second = axis == 0 ? "top" : axis == 1 ? "right" : "right";
+            string first = "front";
+            string second = axis == 0 ? "top" : "right";
             if (axis == 2) first = "top";
             Feature firstPlane = PartGeometry.FindPlaneFeature(model, first);
             Feature secondPlane = PartGeometry.FindPlaneFeature(model, second);

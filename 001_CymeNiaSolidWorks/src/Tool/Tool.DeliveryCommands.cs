@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,8 +11,7 @@ using SolidWorks.Interop.swconst;
 
 namespace CymeNia.SolidWorks.Tool
 {
-    // Delivery production adapters. SolidWorks COM APIs are still used natively;
-    // this file performs the CSV and Pack-and-Go production operations.
+    // Assembly BOM export to CSV, and Pack and Go of an assembly with its dependencies.
     internal static class DeliveryCommands
     {
         public static object ExportAssemblyBom(SolidWorksSession session, Arguments args)
