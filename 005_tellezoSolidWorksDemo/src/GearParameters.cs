@@ -32,10 +32,8 @@ namespace _tellezo.SolidWorksDemo
             get
             {
                 // Keyway width steps with the bore diameter: up to 12 mm gives 4, up to 17 gives
-                // 5, up to 22 gives 6, and anything larger gives 8. The first step reuses
-                // DefaultThicknessMm as the 12 mm limit, so changing that default moves this step
-                // too.
-                if (BoreDiameterMm <= DefaultThicknessMm)
+                // 5, up to 22 gives 6, and anything larger gives 8.
+                if (BoreDiameterMm <= 12.0)
                 {
                     return 4.0;
                 }
