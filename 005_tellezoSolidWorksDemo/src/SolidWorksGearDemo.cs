@@ -127,8 +127,7 @@ namespace _tellezo.SolidWorksDemo
                     ThrowIfCancelled();
                     ProgressWriter.Progress("rebuilding", "正在执行模型重建与几何检查", 89);
                     // A rebuild that returns false stops the run before any appearance is chosen.
-                    bool rebuilt = model.ForceRebuild3(false);
-                    if (!rebuilt)
+                    if (!model.ForceRebuild3(false))
                     {
                         throw new InvalidOperationException("SolidWorks 重建齿轮时返回失败。");
                     }
@@ -336,8 +335,7 @@ namespace _tellezo.SolidWorksDemo
 
         private void CreateGearSketch(ModelDoc2 model, System.Collections.Generic.List<Point2> profile, GearParameters parameters)
         {
-            bool selected = SelectFrontPlane(model);
-            if (!selected)
+            if (!SelectFrontPlane(model))
             {
                 throw new InvalidOperationException("无法选择前视基准面，请检查 SolidWorks 零件模板。");
             }
@@ -582,9 +580,9 @@ namespace _tellezo.SolidWorksDemo
             Assert(custom.BoreFeature == "spline", "花键槽参数未解析。");
             Assert(custom.Appearance == "blue", "外观参数未解析。");
             Assert(GearProfile.Create(custom).Count > 200, "自定义齿轮轮廓不完整。");
-            var defaultSpline = BoreFeatureProfile.Create(custom);
-            Assert(defaultSpline.Count == 1 && defaultSpline[0].Count > 40, "内花键复合孔轮廓错误。");
-            Assert(NoAdjacentDuplicates(defaultSpline[0]), "内花键复合孔包含重复相邻点。");
+            var customSpline = BoreFeatureProfile.Create(custom);
+            Assert(customSpline.Count == 1 && customSpline[0].Count > 40, "内花键复合孔轮廓错误。");
+            Assert(NoAdjacentDuplicates(customSpline[0]), "内花键复合孔包含重复相邻点。");
 
             AssertThrows(new[] { "--teeth", "8" }, "非法齿数未拒绝。");
             // Here a 50 mm bore is paired with a 12-tooth, 0.5 module gear.
