@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace SolidWorksDrawingExport
 {
@@ -124,8 +125,8 @@ namespace SolidWorksDrawingExport
             bool sourceOpened = source == null;
             // The ".sldasm" extension selects the assembly document type. Every other extension is
             // opened as a part.
-            int err = 0, w = 0; if (source == null) { int type = string.Equals(Path.GetExtension(job.modelPath), ".sldasm", StringComparison.OrdinalIgnoreCase) ? 2 : 1; source = application.OpenDoc6(job.modelPath, type, 1, string.Empty, ref err, ref w); }
-            if (source == null || err != 0) throw new InvalidOperationException(string.Format("SolidWorks could not open the source model (errors={0}, warnings={1}).", err, w));
+            int err = 0, warn = 0; if (source == null) { int type = string.Equals(Path.GetExtension(job.modelPath), ".sldasm", StringComparison.OrdinalIgnoreCase) ? (int)swDocumentTypes_e.swDocASSEMBLY : (int)swDocumentTypes_e.swDocPART; source = application.OpenDoc6(job.modelPath, type, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, string.Empty, ref err, ref warn); }
+            if (source == null || err != 0) throw new InvalidOperationException(string.Format("SolidWorks could not open the source model (errors={0}, warnings={1}).", err, warn));
             ModelDoc2 drawingDocument = null; bool preserveDrawing = false;
             try
             {
@@ -169,7 +170,7 @@ namespace SolidWorksDrawingExport
             // A drawing that was already open is never closed here, even on failure, because it
             // belongs to the user.
             var existing = application.IGetOpenDocumentByName2(job.drawingPath); bool opened = existing == null;
-            ModelDoc2 drawingDocument; int err = 0, warn = 0; drawingDocument = existing ?? application.OpenDoc6(job.drawingPath, 3, 1, string.Empty, ref err, ref warn);
+            ModelDoc2 drawingDocument; int err = 0, warn = 0; drawingDocument = existing ?? application.OpenDoc6(job.drawingPath, (int)swDocumentTypes_e.swDocDRAWING, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, string.Empty, ref err, ref warn);
             if (drawingDocument == null || err != 0) throw new InvalidOperationException(string.Format("SolidWorks could not open the drawing for editing (errors={0}, warnings={1}).", err, warn));
             ModelDoc2 referenced = null; bool referencedOpened = false;
             bool preserveDrawing = false;
@@ -186,8 +187,8 @@ namespace SolidWorksDrawingExport
                 if (referenced == null && RequiresReferencedModel(job.edits) && !string.IsNullOrWhiteSpace(referencedPath) && File.Exists(referencedPath))
                 {
                     int referencedError = 0, referencedWarnings = 0;
-                    int type = string.Equals(Path.GetExtension(referencedPath), ".sldasm", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
-                    referenced = application.OpenDoc6(referencedPath, type, 1, string.Empty, ref referencedError, ref referencedWarnings);
+                    int type = string.Equals(Path.GetExtension(referencedPath), ".sldasm", StringComparison.OrdinalIgnoreCase) ? (int)swDocumentTypes_e.swDocASSEMBLY : (int)swDocumentTypes_e.swDocPART;
+                    referenced = application.OpenDoc6(referencedPath, type, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, string.Empty, ref referencedError, ref referencedWarnings);
                     if (referenced == null || referencedError != 0)
                         throw new InvalidOperationException(string.Format("SolidWorks could not open the referenced model for drawing edits (errors={0}, warnings={1}).", referencedError, referencedWarnings));
                     referencedOpened = true;
@@ -217,9 +218,8 @@ namespace SolidWorksDrawingExport
         private DrawingResult ExportDrawing(JobConfig job)
         {
             var existing = application.IGetOpenDocumentByName2(job.drawingPath); bool opened = existing == null;
-            int err = 0, w = 0; ModelDoc2 document = existing ?? application.OpenDoc6(job.drawingPath, 3, 1, string.Empty, ref err, ref w);
-            if (document == null || err != 0) throw new InvalidOperationException(string.Format("SolidWorks could not open the drawing (errors={0}, warnings={1}).", err, w));
-            bool owns = opened;
+            int err = 0, warn = 0; ModelDoc2 document = existing ?? application.OpenDoc6(job.drawingPath, (int)swDocumentTypes_e.swDocDRAWING, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, string.Empty, ref err, ref warn);
+            if (document == null || err != 0) throw new InvalidOperationException(string.Format("SolidWorks could not open the drawing (errors={0}, warnings={1}).", err, warn));
             bool preserveDrawing = false;
             try
             {
@@ -237,7 +237,7 @@ namespace SolidWorksDrawingExport
                 preserveDrawing = true;
                 return result;
             }
-            finally { if (owns && (closeOwnedDocuments || !preserveDrawing)) CloseAndVerify(document); }
+            finally { if (opened && (closeOwnedDocuments || !preserveDrawing)) CloseAndVerify(document); }
         }
         /// <summary>
         /// Writes PDF, DXF and previews only for the paths that are set, and gathers document and
@@ -381,9 +381,8 @@ namespace SolidWorksDrawingExport
                 {
                     // A zero annotation type mask is replaced by a fixed default mask.
                     int mask = edit.annotationTypes == 0 ? 32768 : edit.annotationTypes;
-                    var inserted = drawing.InsertModelAnnotations3(
-                        0, mask, edit.allViews, edit.duplicateDimensions, edit.hiddenDimensions, false);
-                    var items = inserted as object[];
+                    var items = drawing.InsertModelAnnotations3(
+                        0, mask, edit.allViews, edit.duplicateDimensions, edit.hiddenDimensions, false) as object[];
                     // The count is the number of items returned. A null result adds zero rather
                     // than failing.
                     metrics.AnnotationCount += items == null ? 0 : items.Length;
@@ -791,7 +790,7 @@ namespace SolidWorksDrawingExport
             EnsureDirectory(path); int errors = 0; warnings = 0;
             // A save that returns true still fails on any non-zero error code. The file must then
             // exist and be non-empty.
-            bool saved = document.Extension.SaveAs(path, 0, 1, exportData, ref errors, ref warnings);
+            bool saved = document.Extension.SaveAs(path, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, exportData, ref errors, ref warnings);
             if (!saved || errors != 0) throw new InvalidOperationException(string.Format("SaveAs failed for {0} (errors={1}, warnings={2}).", path, errors, warnings));
             RequireNonEmptyFile(path, "Drawing export");
         }
